@@ -1,6 +1,5 @@
 using Kingdee.BOS;
 using Kingdee.BOS.Core;
-using Kingdee.BOS.Core.FileSystemProvider;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.K3.BD.NewCode.Extension.Configurations.Web;
 using System;

@@ -1,8 +1,6 @@
-using Kingdee.K3.BD.NewCode.Core.Helper;
 using kd = Kingdee.BOS;
 using ko = Kingdee.BOS.Orm;
 using System.Diagnostics;
-using Kingdee.K3.BD.NewCode.Core.ConvertRuleElement;
 using System.Collections.Generic;
 
 namespace Kingdee.K3.BD.NewCode.Core.Diagnostics

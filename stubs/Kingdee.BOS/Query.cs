@@ -1,0 +1,43 @@
+// Stand-in for the Kingdee K3 Cloud host: the query builder's parameter and service.
+using System;
+using System.Collections.Generic;
+using Kingdee.BOS.Core.Metadata;
+using Kingdee.BOS.Orm.DataEntity;
+
+namespace Kingdee.BOS.Core.SqlBuilder
+{
+    public class SelectorItemInfo
+    {
+        public SelectorItemInfo(string key)
+        {
+            Key = key;
+        }
+
+        public string Key { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.Core.Metadata
+{
+    using Kingdee.BOS.Core.SqlBuilder;
+
+    public class QueryBuilderParemeter
+    {
+        public string FormId { get; set; }
+        public List<SelectorItemInfo> SelectItems { get; set; } = new List<SelectorItemInfo>();
+        public string FilterClauseWihtKey { get; set; }
+        public string OrderByClauseWihtKey { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.ServiceHelper
+{
+    public static class QueryServiceHelper
+    {
+        public static DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList = null)
+        {
+            // 表单元数据替身（issue 6）之前不可用。
+            throw new NotSupportedException("QueryServiceHelper waits on the form metadata stand-in");
+        }
+    }
+}
