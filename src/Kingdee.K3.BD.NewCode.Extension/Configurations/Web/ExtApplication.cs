@@ -16,7 +16,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Configurations.Web
         private readonly ScriptEngine _engine;
         public ExtApplication(string root)
         {
-            this.root = root.EndsWith("\\")?root:(root + "\\");
+            this.root = root.EndsWith(Path.DirectorySeparatorChar.ToString())?root:(root + Path.DirectorySeparatorChar);
             this.services = new ExtServiceContainer();
             this._files = new List<string>();
 

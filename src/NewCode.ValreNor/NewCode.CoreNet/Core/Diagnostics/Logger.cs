@@ -23,7 +23,7 @@ namespace Kingdee.K3.BD.NewCode.Core.Diagnostics
     }
 
     /// <summary>
-    /// 默认日志：写到 System.Diagnostics.Trace。
+    /// 默认日志：写到标准错误。
     /// </summary>
     public class Logger : ILogger
     {
@@ -34,7 +34,7 @@ namespace Kingdee.K3.BD.NewCode.Core.Diagnostics
 
         protected virtual void Print(LogLevel level, string section, string message, Exception e)
         {
-            System.Diagnostics.Trace.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss fff} {1} - {2} {3}", DateTime.Now, level.ToString().ToLower(), section, message)
+            Console.Error.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss fff} {1} - {2} {3}", DateTime.Now, level.ToString().ToLower(), section, message)
                 + (e == null ? "" : Environment.NewLine + e));
         }
 
