@@ -61,7 +61,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 		public static String Execute(String alias, String source, String script)
         {
 			var scope = CreateScope(alias, source);
-			var result = _engine.CreateScriptSourceFromString(script).Compile().Execute(scope);
+			object result = _engine.CreateScriptSourceFromString(script).Compile().Execute(scope);
 			return result.NoneStr();
 		}
 
@@ -78,7 +78,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 			var scope = CreateScope(alias, source);
 			foreach (var i in scripts)
 			{
-				var result = _engine.CreateScriptSourceFromString(i.Value).Compile().Execute(scope);
+				object result = _engine.CreateScriptSourceFromString(i.Value).Compile().Execute(scope);
 				ret.Add(i.Key, result.NoneStr());
 			}
 			return ret;

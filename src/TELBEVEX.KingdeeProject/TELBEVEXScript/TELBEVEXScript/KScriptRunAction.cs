@@ -58,6 +58,9 @@ namespace Kingdee.K3.BD.NewCode.Extension.Web
             script.Scope.SetVariable("context", (Request.Context as Kingdee.BOS.ServiceFacade.KDServiceFx.KDServiceContext).Session.AppContext);
             //应用接口
             script.Scope.SetVariable("app", new HttpApplicationBinder(Service));
+            //请求上下文
+            if (System.Web.HttpContext.Current != null)
+                script.Scope.SetVariable("http", new HttpContextBinder(System.Web.HttpContext.Current));
             //传入参数
             if (!string.IsNullOrWhiteSpace(Request.Params))
             {

@@ -7,7 +7,7 @@ using Microsoft.Scripting.Hosting;
 namespace Kingdee.K3.BD.NewCode.Core.Txtact
 {
     /// <summary>
-    /// Python（IronPython）脚本：按 Section 与 Name 编译一次，Timestamp 变化时重新编译。
+    /// Python（IronPython）脚本：按 Section 与 Name 编译一次，Timestamp（或内容）变化时重新编译。
     /// </summary>
     public class PythonContext : TxtactContext
     {
@@ -27,7 +27,7 @@ namespace Kingdee.K3.BD.NewCode.Core.Txtact
     {
         private static readonly ScriptEngine _engine = CreateEngine();
 
-        private static readonly ConcurrentDictionary<string, Tuple<long, CompiledCode>> _codes = new ConcurrentDictionary<string, Tuple<long, CompiledCode>>();
+        private static readonly ConcurrentDictionary<string, Tuple<long, string, CompiledCode>> _codes = new ConcurrentDictionary<string, Tuple<long, string, CompiledCode>>();
 
         private CompiledCode _code;
 
@@ -46,12 +46,12 @@ namespace Kingdee.K3.BD.NewCode.Core.Txtact
         {
             var context = Context as PythonContext;
             var key = context.Section + "/" + context.Name;
-            if (context.Name == null || !_codes.TryGetValue(key, out var item) || item.Item1 != context.Timestamp)
+            if (context.Name == null || !_codes.TryGetValue(key, out var item) || item.Item1 != context.Timestamp || item.Item2 != context.Content)
             {
-                item = Tuple.Create(context.Timestamp, _engine.CreateScriptSourceFromString(context.Content ?? "").Compile());
+                item = Tuple.Create(context.Timestamp, context.Content, _engine.CreateScriptSourceFromString(context.Content ?? "").Compile());
                 if (context.Name != null) _codes[key] = item;
             }
-            _code = item.Item2;
+            _code = item.Item3;
         }
 
         /// <summary>

@@ -69,7 +69,8 @@ namespace Kingdee.K3.BD.NewCode.Core.Txtact.Internal
                 {
                     var column = table.Columns[property.Name];
                     if (column == null) column = table.Columns.Add(property.Name, typeof(object));
-                    if (column.DataType == typeof(object) && property.Value is JValue && ((JValue)property.Value).Value != null)
+                    var widen = column.DataType == typeof(long) && property.Value.Type == JTokenType.Float;
+                    if ((column.DataType == typeof(object) || widen) && property.Value is JValue && ((JValue)property.Value).Value != null)
                     {
                         column.DataType = ColumnType(property.Value.Type);
                     }
