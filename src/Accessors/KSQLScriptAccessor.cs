@@ -158,7 +158,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                     proc.Clear();
                     cond.Clear();
                 }
-                createsb.Remove(createsb.Length - 3, 3);
+                createsb.Remove(createsb.Length - 1 - Environment.NewLine.Length, 1 + Environment.NewLine.Length);
                 createsb.AppendLine();
                 createsb.AppendLine(");");
             }
@@ -564,9 +564,9 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                     valsb.Append(",").Append(coltype).Append(">,").AppendLine();
                     updsb.Append(",").Append(coltype).Append(">,").AppendLine();
                 }
-                sb.Remove(sb.Length - 3, 3);
-                valsb.Remove(valsb.Length - 3, 3);
-                updsb.Remove(updsb.Length - 3, 3);
+                sb.Remove(sb.Length - 1 - Environment.NewLine.Length, 1 + Environment.NewLine.Length);
+                valsb.Remove(valsb.Length - 1 - Environment.NewLine.Length, 1 + Environment.NewLine.Length);
+                updsb.Remove(updsb.Length - 1 - Environment.NewLine.Length, 1 + Environment.NewLine.Length);
                 sb.AppendLine();
                 valsb.AppendLine().Append(")");
                 updsb.AppendLine();

@@ -12,7 +12,7 @@ using Mono.Data.Sqlite;
 
 namespace Kingdee.BOS.App.Data
 {
-    public static class DBUtils
+    public static partial class DBUtils
     {
         private static readonly HashSet<string> _prepared = new HashSet<string>();
         private static string _dataSource;
@@ -25,13 +25,13 @@ namespace Kingdee.BOS.App.Data
         }
 
         private const string CATALOGUE = @"
-CREATE VIEW IF NOT EXISTS KSQL_USERTABLES AS SELECT name AS TABLE_NAME FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%';
-CREATE VIEW IF NOT EXISTS KSQL_USERCOLUMNS AS SELECT m.name AS TABLE_NAME, p.name AS COLUMN_NAME,
+CREATE VIEW IF NOT EXISTS KSQL_USERTABLES AS SELECT name AS TABLE_NAME, name AS KSQL_TABNAME FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%';
+CREATE VIEW IF NOT EXISTS KSQL_USERCOLUMNS AS SELECT m.name AS TABLE_NAME, p.name AS COLUMN_NAME, m.name AS KSQL_COL_TABNAME, p.name AS KSQL_COL_NAME,
   UPPER(CASE WHEN instr(p.type, '(') > 0 THEN substr(p.type, 1, instr(p.type, '(') - 1) ELSE p.type END) AS DATA_TYPE,
   CASE WHEN instr(p.type, '(') > 0 THEN CAST(substr(p.type, instr(p.type, '(') + 1) AS INTEGER) ELSE 0 END AS DATA_LENGTH,
   CASE WHEN instr(p.type, '(') > 0 THEN CAST(substr(p.type, instr(p.type, '(') + 1) AS INTEGER) ELSE 0 END AS DATA_PRECISION,
   CASE WHEN instr(p.type, ',') > 0 THEN CAST(substr(p.type, instr(p.type, ',') + 1) AS INTEGER) ELSE 0 END AS DATA_SCALE,
-  CASE WHEN p.""notnull"" = 1 THEN 'N' ELSE 'Y' END AS NULLABLE, p.dflt_value AS DATA_DEFAULT, p.cid AS COLUMN_ID
+  CASE WHEN p.""notnull"" = 1 THEN 0 ELSE 1 END AS NULLABLE, p.dflt_value AS DATA_DEFAULT, p.cid AS COLUMN_ID
   FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table' AND m.name NOT LIKE 'sqlite%';
 CREATE VIEW IF NOT EXISTS KSQL_CONSTRAINTS AS SELECT m.name AS TABLE_NAME, 'PK' AS CONSTRAINT_TYPE, 'PK_' || m.name AS CONSTRAINT_NAME
   FROM sqlite_master m WHERE m.type = 'table' AND EXISTS (SELECT 1 FROM pragma_table_info(m.name) p WHERE p.pk > 0);
@@ -66,10 +66,14 @@ CREATE TABLE IF NOT EXISTS T_BAS_TEMPORARYTABLENAME (FTABLENAME VARCHAR(50) PRIM
         }
 
         private static readonly Regex _top = new Regex(@"^(\s*SELECT\s+(?:DISTINCT\s+)?)TOP\s+(\d+)\s+", RegexOptions.IgnoreCase);
+        private static readonly Regex _ts = new Regex(@"\{ts\s*'([^']*)'\}", RegexOptions.IgnoreCase);
+        private static readonly Regex _n = new Regex(@"(?<![\w'])N'");
+        private static readonly Regex _if = new Regex(@"^\s*IF\s+(NOT\s+)?EXISTS\s*\(", RegexOptions.IgnoreCase);
 
-        /// <summary>KSQL 到 SQLite：只翻译 SQLite 没有的写法。</summary>
+        /// <summary>KSQL 到 SQLite：只翻译 SQLite 没有的写法（SELECT TOP n、{ts'…'}、N'…'）。</summary>
         public static string Translate(string sql)
         {
+            sql = _n.Replace(_ts.Replace(sql, "'$1'"), "'");
             var m = _top.Match(sql);
             if (m.Success)
             {
@@ -108,6 +112,16 @@ CREATE TABLE IF NOT EXISTS T_BAS_TEMPORARYTABLENAME (FTABLENAME VARCHAR(50) PRIM
 
         public static int Execute(Context ctx, string strSQL, IEnumerable<SqlParam> paramList)
         {
+            var m = _if.Match(strSQL);
+            if (m.Success)
+            {
+                // IF [NOT] EXISTS (查询) 语句：条件成立才执行语句。
+                int depth = 1, i = m.Length;
+                for (; i < strSQL.Length && depth > 0; i++) depth += strSQL[i] == '(' ? 1 : strSQL[i] == ')' ? -1 : 0;
+                var exists = ExecuteDynamicObject(ctx, strSQL.Substring(m.Length, i - 1 - m.Length), null, null, CommandType.Text, (paramList ?? new SqlParam[0]).ToArray()).Count > 0;
+                if (exists == m.Groups[1].Success) return 0;
+                strSQL = strSQL.Substring(i);
+            }
             return Run((conn, tran) => { using (var cmd = Command(conn, tran, strSQL, paramList)) return cmd.ExecuteNonQuery(); });
         }
 

@@ -8,6 +8,8 @@ using Kingdee.BOS.Orm.DataEntity;
 
 namespace Kingdee.BOS.Orm.Metadata.DataEntity
 {
+    using Kingdee.BOS.Orm.DataEntity;
+
     public interface IDataEntityType
     {
         string Name { get; }
@@ -26,6 +28,8 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
         public bool IsReadOnly { get; set; }
         /// <summary>集合属性的元素类型。</summary>
         public DynamicObjectType ItemType { get; set; }
+
+        public object GetValue(DynamicObject data) => data[this];
     }
 
     public class DynamicPropertyCollection : IEnumerable<DynamicProperty>
@@ -58,6 +62,9 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
 
         public string Name { get; private set; }
         public DynamicPropertyCollection Properties { get; private set; }
+
+        /// <summary>表单元数据（BusinessInfo），非表单的类型为 null。</summary>
+        internal object Metadata { get; set; }
 
         public DynamicProperty RegisterSimpleProperty(string name, Type type)
         {
@@ -136,6 +143,11 @@ namespace Kingdee.BOS.Orm.DataEntity
 
         public object Parent { get; private set; }
 
+        public void ForEach(Action<DynamicObject> action)
+        {
+            foreach (var item in this.ToList()) action(item);
+        }
+
         protected override void InsertItem(int index, DynamicObject item)
         {
             if (item != null && Parent is DynamicObject) item.Parent = (DynamicObject)Parent;
@@ -149,7 +161,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
     using Kingdee.BOS.Orm.Metadata.DataEntity;
 
     /// <summary>本地集合（多选基础资料等）。</summary>
-    public class LocalDynamicObjectCollection : DynamicObjectCollection
+    public partial class LocalDynamicObjectCollection : DynamicObjectCollection
     {
         public LocalDynamicObjectCollection(DynamicObjectType dynamicItemPropertyType, object parent) : base(dynamicItemPropertyType, parent) { }
     }

@@ -30,14 +30,3 @@ namespace Kingdee.BOS.Core.Metadata
     }
 }
 
-namespace Kingdee.BOS.ServiceHelper
-{
-    public static class QueryServiceHelper
-    {
-        public static DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList = null)
-        {
-            // 表单元数据替身（issue 6）之前不可用。
-            throw new NotSupportedException("QueryServiceHelper waits on the form metadata stand-in");
-        }
-    }
-}

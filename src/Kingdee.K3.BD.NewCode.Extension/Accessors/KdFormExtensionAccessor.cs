@@ -6,7 +6,6 @@ using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.K3.BD.NewCode.Core.Utils;
-using Kingdee.K3.BD.NewCode.Core.Metadata;
 using System.Text;
 using Kingdee.BOS.ServiceHelper;
 

@@ -1,0 +1,119 @@
+using System;
+using System.IO;
+using System.Linq;
+using Kingdee.BOS;
+using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.ServiceHelper;
+using Kingdee.K3.BD.NewCode.Core.Utils;
+using Kingdee.K3.BD.NewCode.Extension.Accessors;
+using Xunit;
+using Assert = Xunit.Assert;
+
+namespace Kingdee.K3.BD.NewCode.Tests
+{
+    public class MetadataTests
+    {
+        internal static TestDb Demo(string sql = "") => new TestDb(File.ReadAllText("../../../../../examples/KDHost/demo.sql") + sql);
+
+        [Fact]
+        public void ReaderReadsFieldsEntriesBaseDataAndDefines()
+        {
+            using (var db = Demo())
+            {
+                var form = MetaDataServiceHelper.GetFormMetaData(db.Context, "DEMO_BILL");
+                var bill = BusinessDataServiceHelper.LoadSingle(db.Context, 1001, form.BusinessInfo.GetDynamicObjectType());
+                var reader = new MetadataReaderAccessor(db.Context, "DEMO_BILL", bill);
+                var second = new MetadataReaderAccessor.Indexs { ["FEntity"] = 1 };
+                reader.Define("FTotal", (r, entity, key, indexs) => r.GetEntityCount("FEntity") * 10);
+
+                Assert.Equal("DB001", reader.GetInheritValue("FBillNo"));
+                Assert.Equal(2.5m, reader.GetInheritValue<decimal>("FEntity", "FQty", second));
+                Assert.Equal("M002", reader.GetInheritValue("FEntity", "FMaterialId.FNumber", second));
+                Assert.Equal("螺丝", reader.GetInheritValue("FEntity", "FMaterialId.FName", new MetadataReaderAccessor.Indexs()));
+                Assert.Equal("Pcs", reader.GetInheritValue("FEntity", "FMaterialId.FUnitId", new MetadataReaderAccessor.Indexs()));
+                Assert.Equal("首单", reader.GetInheritValue("$Remark"));
+                Assert.Equal("退货", reader.GetInheritValue("FType.FName"));
+                Assert.Equal("已审核", reader.GetInheritValue("FDocumentStatus.FName"));
+                Assert.Equal("总部", reader.GetInheritValue("FOrgId.FName"));
+                Assert.Equal(2, reader.GetEntityCount("FEntity"));
+                Assert.Equal(20, reader.GetInheritValue("FTotal"));
+                Assert.True(reader.IsAnyValue("FEntity", "FNote", second, "二"));
+            }
+        }
+
+        [Fact]
+        public void TableScriptCreatesTheSameColumns()
+        {
+            string create, columns;
+            using (var db = Demo())
+            {
+                var scripts = KSQLScriptAccessor.GenTableScript(db.Context, "T_DEMO_BILL");
+                Assert.Equal(new[] { "CREATE", "DELETE", "PRIMARY", "UPDATE" }, scripts.Keys.OrderBy(p => p));
+                Assert.Contains("EXEC P_ALTERPK 'PK_T_DEMO_BILL', 'T_DEMO_BILL', 'FID'", scripts["PRIMARY"]);
+                Assert.Contains("ALTER TABLE T_DEMO_BILL ADD FREMARK NVARCHAR(255) NULL", scripts["UPDATE"]);
+                create = scripts["CREATE"];
+                columns = Columns(db, "T_DEMO_BILL");
+            }
+            using (var db = new TestDb())
+            {
+                KSql.Execute(db.Context, create);
+                KSql.Execute(db.Context, create);
+                Assert.Equal(columns, Columns(db, "T_DEMO_BILL"));
+            }
+        }
+
+        private static string Columns(TestDb db, string table) => string.Join(",", KSql.ExecuteDynamicObject(db.Context,
+            "SELECT COLUMN_NAME, DATA_TYPE, NULLABLE FROM KSQL_USERCOLUMNS WHERE TABLE_NAME = '" + table + "'").Select(p => p["COLUMN_NAME"] + " " + p["DATA_TYPE"] + " " + p["NULLABLE"]));
+
+        [Fact]
+        public void FormScriptsRestoreAndDeleteTheDemoBill()
+        {
+            using (var db = Demo())
+            {
+                var tables = KSQLScriptAccessor.GenFormTableScript(db.Context, "DEMO_BILL");
+                Assert.Contains("CREATE TABLE T_DEMO_BILLENTRY(", tables["CREATE"]);
+                Assert.Contains("CREATE TABLE T_DEMO_BILL(", tables["CREATE"]);
+
+                var insert = KSQLScriptAccessor.GenFormInsertScript(db.Context, "DEMO_BILL", new object[] { 1001 });
+                Assert.Contains("{ts'2026-03-01 00:00:00'}", insert);
+                var delete = KSQLScriptAccessor.GenFormDeleteScript(db.Context, "DEMO_BILL", new object[] { 1001 });
+                Assert.StartsWith("DELETE FROM T_DEMO_BILLENTRY WHERE FENTRYID = 1001;", delete);
+
+                KSql.Execute(db.Context, "DELETE FROM T_DEMO_BILLENTRY; DELETE FROM T_DEMO_BILL");
+                KSql.Execute(db.Context, insert);
+                Assert.Equal("DB001 2026-03-01 00:00:00 首单|5 一,2.5 二", KSql.ExecuteScalar<string>(db.Context,
+                    "SELECT (SELECT FBILLNO || ' ' || FDATE || ' ' || FREMARK FROM T_DEMO_BILL) || '|' || (SELECT GROUP_CONCAT(FQTY || ' ' || FNOTE) FROM T_DEMO_BILLENTRY)"));
+
+                var rows = KSQLScriptAccessor.GenInsertScript(db.Context, "T_DEMO_UNIT", "FUNITID, FNUMBER", "FUNITID = 2", "FUNITID");
+                Assert.Equal("INSERT INTO T_DEMO_UNIT (FUNITID, FNUMBER) VALUES (2, N'kg');", rows.Trim());
+                var temp = KSQLScriptAccessor.GenTempDataScript(db.Context, "T_DEMO_UNIT");
+                Assert.Contains("[FNUMBER] = <FNUMBER,VARCHAR(50)>", temp["UPDATE"]);
+            }
+        }
+
+        [Fact]
+        public void FormExtensionImportsAndDeletes()
+        {
+            using (var db = Demo())
+            {
+                var ext = KdFormExtensionAccessor.Create(db.Context, "DEMO_BILL", "DEMO_BILL_EXT");
+                ext.Name = "演示单据扩展";
+                ext.AddFormPlugIn("Demo.FormPlugIn, Demo");
+                ext.AddOperationPlugIn("Save", "Demo.SavePlugIn, Demo");
+                Assert.Equal("未找到名称为 Nope 的操作！", Assert.ThrowsAny<Exception>(() => ext.AddOperationPlugIn("Nope", "X")).Message);
+                ext.Import();
+
+                var kernel = KSql.ExecuteScalar<string>(db.Context, "SELECT FKERNELXML FROM T_META_OBJECTTYPE WHERE FID = 'DEMO_BILL_EXT' AND FBASEOBJECTID = 'DEMO_BILL'");
+                Assert.Contains("<ClassName>Demo.FormPlugIn, Demo</ClassName>", kernel);
+                Assert.Contains("<FormOperation action=\"edit\" oid=\"OP_SAVE\">", kernel);
+                Assert.Equal("演示单据扩展", KSql.ExecuteScalar<string>(db.Context, "SELECT FNAME FROM T_META_OBJECTTYPE_L WHERE FID = 'DEMO_BILL_EXT' AND FLOCALEID = 2052"));
+                Assert.Equal("T_DEMO_BILL", MetaDataServiceHelper.GetFormMetaData(db.Context, "DEMO_BILL_EXT").BusinessInfo.Entrys[0].TableName);
+
+                Assert.Equal("未找到标识为NOFORM的表单！", Assert.ThrowsAny<Exception>(() => KdFormExtensionAccessor.Create(db.Context, "NOFORM", "X")).Message);
+                KdFormExtensionAccessor.Delete(db.Context, "DEMO_BILL_EXT");
+                Assert.Equal(0L, KSql.ExecuteScalar<long>(db.Context, "SELECT COUNT(1) FROM T_META_OBJECTTYPE WHERE FID = 'DEMO_BILL_EXT'")
+                    + KSql.ExecuteScalar<long>(db.Context, "SELECT COUNT(1) FROM T_META_OBJECTTYPE_L WHERE FID = 'DEMO_BILL_EXT'"));
+            }
+        }
+    }
+}
