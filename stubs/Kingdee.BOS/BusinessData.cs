@@ -212,7 +212,8 @@ namespace Kingdee.BOS.ServiceHelper
             if (isNew) data["Id"] = DBServiceHelper.GetSequenceInt64(ctx, info.Head.TableName, 1).First();
             var pk = data["Id"];
             var statusField = info.Head.Fields.FirstOrDefault(p => string.Equals(p.FieldName, STATUS, StringComparison.OrdinalIgnoreCase));
-            if (statusField != null && (isNew || IsEmpty(data[statusField.PropertyName]))) data[statusField.PropertyName] = status;
+            var current = statusField == null ? null : data[statusField.PropertyName] as string;
+            if (statusField != null && (isNew || IsEmpty(current) || (status == "A" && current == "Z"))) data[statusField.PropertyName] = status;
             var hasStatus = statusField == null && DBServiceHelper.IsExistTableField(ctx, info.Head.TableName, STATUS);
             foreach (var entity in info.Entrys.Where(p => p is HeadEntity || p is SubHeadEntity))
             {

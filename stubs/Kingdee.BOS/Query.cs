@@ -1,6 +1,7 @@
 // Stand-in for the Kingdee K3 Cloud host: the query builder's parameter and service.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Orm.DataEntity;
 
@@ -14,6 +15,11 @@ namespace Kingdee.BOS.Core.SqlBuilder
         }
 
         public string Key { get; set; }
+
+        public static List<SelectorItemInfo> CreateItems(params string[] keys)
+        {
+            return keys.Select(p => new SelectorItemInfo(p)).ToList();
+        }
     }
 }
 

@@ -187,6 +187,38 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 
             Context = context;
         }
+
+        /// <summary>
+        /// 新建单据视图：使用指定的组织，按单据类型打开单据。
+        /// </summary>
+        /// <param name="orgId">组织内码。</param>
+        /// <param name="formId">单据编码。</param>
+        /// <param name="objectId">单据类型。</param>
+        public void Creator(long orgId, string formId, string objectId)
+        {
+            // 校验参数。
+            Assert.ArgumentNotNullOrWhiteSpace(formId, nameof(formId));
+
+            log.d(() => $"Call Creator: {nameof(orgId)}={orgId}, {nameof(formId)}={formId}, {nameof(objectId)}={objectId}");
+
+            // 切换组织。
+            if (orgId != 0 && orgId != Context.CurrentOrganizationInfo.ID)
+            {
+                Reset(orgId);
+            }
+
+            // 获取元数据。
+            Form = MetaDataServiceHelper.GetFormMetaData(Context, formId);
+            FormId = formId;
+
+            // 打开参数。
+            BillOpenParameter openParameter = OpenParameterCreator(Context, Form, objectId);
+
+            // 新建视图。
+            View = new BillView(openParameter);
+            Model = View.Model;
+        }
+
         #region 加载数据操作
         /// <summary>
         /// 加载已经存在的数据。
@@ -1153,7 +1185,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
             // 防止程序运行的时候出现无法释放问题导致其他问题。
             catch (Exception ex)
             {
-                Logger.Error("BarCode", "MetadataStoreAccessor Dispose Error.", ex);
+                Kingdee.BOS.Log.Logger.Error("BarCode", "MetadataStoreAccessor Dispose Error.", ex);
             }
         }
         #endregion
