@@ -50,7 +50,6 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
 
         public Context Context { get; private set; }
         public BillOpenParameter OpenParameter { get; private set; }
-        public bool Cancel { get; set; }
     }
 }
 
@@ -74,7 +73,6 @@ namespace Kingdee.BOS.Core.Bill.PlugIn.Args
         }
 
         public DynamicObject[] DataEntities { get; private set; }
-        public bool Cancel { get; set; }
     }
 }
 

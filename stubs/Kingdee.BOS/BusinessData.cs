@@ -211,18 +211,18 @@ namespace Kingdee.BOS.ServiceHelper
             var isNew = IsEmpty(data["Id"]);
             if (isNew) data["Id"] = DBServiceHelper.GetSequenceInt64(ctx, info.Head.TableName, 1).First();
             var pk = data["Id"];
+            // 新单取操作的状态，暂存的单据保存后为创建，其余保持库中的状态。
+            var hasStatus = DBServiceHelper.IsExistTableField(ctx, info.Head.TableName, STATUS);
+            var current = isNew || !hasStatus ? null : DBUtils.ExecuteScalar<string>(ctx,
+                string.Format("SELECT {0} FROM {1} WHERE {2} = @pk", STATUS, info.Head.TableName, form.PkFieldName), null, P(pk).ToArray());
+            var next = IsEmpty(current) || (status == "A" && current == "Z") ? status : current;
             var statusField = info.Head.Fields.FirstOrDefault(p => string.Equals(p.FieldName, STATUS, StringComparison.OrdinalIgnoreCase));
-            var current = statusField == null ? null : data[statusField.PropertyName] as string;
-            if (statusField != null && (isNew || IsEmpty(current) || (status == "A" && current == "Z"))) data[statusField.PropertyName] = status;
-            var hasStatus = statusField == null && DBServiceHelper.IsExistTableField(ctx, info.Head.TableName, STATUS);
+            if (statusField != null) data[statusField.PropertyName] = next;
             foreach (var entity in info.Entrys.Where(p => p is HeadEntity || p is SubHeadEntity))
             {
                 var values = Values(entity, data);
                 values[form.PkFieldName] = pk;
-                if (entity is HeadEntity && hasStatus)
-                {
-                    values[STATUS] = isNew ? status : DBUtils.ExecuteScalar<string>(ctx, string.Format("SELECT {0} FROM {1} WHERE {2} = @pk", STATUS, entity.TableName, form.PkFieldName), status, P(pk).ToArray());
-                }
+                if (entity is HeadEntity && hasStatus) values[STATUS] = next;
                 if (!isNew) DBUtils.Execute(ctx, string.Format("DELETE FROM {0} WHERE {1} = @pk", entity.TableName, form.PkFieldName), P(pk));
                 Insert(ctx, entity.TableName, values);
                 WriteTexts(ctx, entity, data, pk);

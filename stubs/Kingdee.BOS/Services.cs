@@ -170,8 +170,6 @@ namespace Kingdee.BOS.Core.Interaction
         }
 
         public static void SetIgnoreInteractionFlag(this OperateOption option, bool value) => option.SetVariableValue(IGNORE, value);
-
-        public static bool GetIgnoreInteractionFlag(this OperateOption option) => option.TryGetVariableValue(IGNORE, out bool v) && v;
     }
 
     public class InteractionContext
@@ -197,7 +195,6 @@ namespace Kingdee.BOS.Core.DynamicForm
     public class OperateResultCollection : List<OperateResult>
     {
         public IEnumerable<OperateResult> GetFailResult() => this.Where(p => !p.SuccessStatus).ToList();
-        public IEnumerable<OperateResult> GetSuccessResult() => this.Where(p => p.SuccessStatus).ToList();
     }
 
     public class ValidationErrorInfo

@@ -45,7 +45,7 @@ namespace Kingdee.K3.BD.NewCode.Tests
         [Fact]
         public void AutomationCreatesAuditsAndUpdatesABill()
         {
-            using (var db = MetadataTests.Demo())
+            using (var db = TestDb.Demo())
             {
                 db.Context.CurrentOrganizationInfo = new OrganizationInfo { ID = 101, Name = "工厂" };
                 var accessor = MetadataStoreAccessor.Automation(db.Context, Bill("M001", new DemoRow { Material = "M001", Qty = 3, Note = "a" }, new DemoRow { Material = "M002", Qty = 4, Note = "b" }));
@@ -67,7 +67,7 @@ namespace Kingdee.K3.BD.NewCode.Tests
         [Fact]
         public void AutomationRefusesUnknownNumbersAndEmptyMustInput()
         {
-            using (var db = MetadataTests.Demo())
+            using (var db = TestDb.Demo())
             {
                 db.Context.CurrentOrganizationInfo = new OrganizationInfo { ID = 100, Name = "总部" };
                 Assert.Equal("行 0, 编码为 NOPE 的 [主物料] 不存在！", Assert.ThrowsAny<Exception>(() => MetadataStoreAccessor.Automation(db.Context, Bill("NOPE"))).Message);
@@ -85,7 +85,7 @@ namespace Kingdee.K3.BD.NewCode.Tests
         [Fact]
         public void LookUpsByCodeAndId()
         {
-            using (var db = MetadataTests.Demo())
+            using (var db = TestDb.Demo())
             {
                 Assert.Equal(11, Convert.ToInt32(MetadataStoreAccessor.GetIdByCode(db.Context, "DEMO_MATERIAL", "M001", 100)));
                 Assert.Equal(13, Convert.ToInt32(MetadataStoreAccessor.GetIdByCode(db.Context, "DEMO_MATERIAL", "M001", 101)));
@@ -99,7 +99,7 @@ namespace Kingdee.K3.BD.NewCode.Tests
         [Fact]
         public void StaticOperationsMoveTheStatus()
         {
-            using (var db = MetadataTests.Demo())
+            using (var db = TestDb.Demo())
             {
                 var info = MetaDataServiceHelper.GetFormMetaData(db.Context, "DEMO_BILL").BusinessInfo;
                 var data = new DynamicObject(info.GetDynamicObjectType()) { ["BillNo"] = "S01" };
@@ -124,7 +124,7 @@ namespace Kingdee.K3.BD.NewCode.Tests
         [Fact]
         public void PushFillsTheTargetThroughTheDefaultRule()
         {
-            using (var db = MetadataTests.Demo())
+            using (var db = TestDb.Demo())
             {
                 db.Context.CurrentOrganizationInfo = new OrganizationInfo { ID = 100, Name = "总部" };
                 var accessor = new MetadataStoreAccessor(db.Context);

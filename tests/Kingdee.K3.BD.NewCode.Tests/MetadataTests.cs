@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.Orm.DataEntity;
@@ -13,12 +12,10 @@ namespace Kingdee.K3.BD.NewCode.Tests
 {
     public class MetadataTests
     {
-        internal static TestDb Demo(string sql = "") => new TestDb(File.ReadAllText("../../../../../examples/KDHost/demo.sql") + sql);
-
         [Fact]
         public void ReaderReadsFieldsEntriesBaseDataAndDefines()
         {
-            using (var db = Demo())
+            using (var db = TestDb.Demo())
             {
                 var form = MetaDataServiceHelper.GetFormMetaData(db.Context, "DEMO_BILL");
                 var bill = BusinessDataServiceHelper.LoadSingle(db.Context, 1001, form.BusinessInfo.GetDynamicObjectType());
@@ -45,7 +42,7 @@ namespace Kingdee.K3.BD.NewCode.Tests
         public void TableScriptCreatesTheSameColumns()
         {
             string create, columns;
-            using (var db = Demo())
+            using (var db = TestDb.Demo())
             {
                 var scripts = KSQLScriptAccessor.GenTableScript(db.Context, "T_DEMO_BILL");
                 Assert.Equal(new[] { "CREATE", "DELETE", "PRIMARY", "UPDATE" }, scripts.Keys.OrderBy(p => p));
@@ -68,7 +65,7 @@ namespace Kingdee.K3.BD.NewCode.Tests
         [Fact]
         public void FormScriptsRestoreAndDeleteTheDemoBill()
         {
-            using (var db = Demo())
+            using (var db = TestDb.Demo())
             {
                 var tables = KSQLScriptAccessor.GenFormTableScript(db.Context, "DEMO_BILL");
                 Assert.Contains("CREATE TABLE T_DEMO_BILLENTRY(", tables["CREATE"]);
@@ -94,7 +91,7 @@ namespace Kingdee.K3.BD.NewCode.Tests
         [Fact]
         public void FormExtensionImportsAndDeletes()
         {
-            using (var db = Demo())
+            using (var db = TestDb.Demo())
             {
                 var ext = KdFormExtensionAccessor.Create(db.Context, "DEMO_BILL", "DEMO_BILL_EXT");
                 ext.Name = "演示单据扩展";

@@ -36,8 +36,7 @@ namespace Kingdee.K3.BD.NewCode.Tests
         [Fact]
         public void PythonAndKSqlMethodsThroughTheStart()
         {
-            using (var db = new TestDb(File.ReadAllText("../../../../../examples/KDHost/demo.sql")
-                + Method("P1", "hello", "PYTHON", "INVOKE", "app.returns({'name': req.name, 'lot': http.query['lot'], 'user': context.UserName})", "2026-01-01")
+            using (var db = TestDb.Demo(Method("P1", "hello", "PYTHON", "INVOKE", "app.returns({'name': req.name, 'lot': http.query['lot'], 'user': context.UserName})", "2026-01-01")
                 + Method("P2", "oops", "PYTHON", "INVOKE", "app.throw('库存不足')", "2026-01-01")
                 + Method("P3", "hello", "PYTHON", "AFTER_INVOKE", "app.returns(rep.data.name + '!')", "2026-01-01")
                 + Method("K1", "items", "KSQL", "INVOKE", "CREATE TABLE #t (FNAME NVARCHAR(50), FQTY DECIMAL(23,10)); INSERT INTO #t SELECT name, qty FROM #req.items WHERE qty >= @req.min; SELECT FNAME, FQTY FROM #t ORDER BY FNAME", "2026-01-01")))

@@ -29,6 +29,11 @@ namespace Kingdee.K3.BD.NewCode.Tests
             Context = new Context { DBId = "DC1", UserId = 100001, UserName = "demo", SessionId = "S1", DataCenterName = "Demo" };
         }
 
+        /// <summary>
+        /// 带示例宿主演示数据的库。
+        /// </summary>
+        public static TestDb Demo(string sql = "") => new TestDb(File.ReadAllText("../../../../../examples/KDHost/demo.sql") + sql);
+
         public void Run(string sql)
         {
             DBUtils.Execute(new Context(), sql);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using Kingdee.BOS;
@@ -104,7 +103,7 @@ namespace Kingdee.K3.BD.NewCode.Tests
         [Fact]
         public void AuthorizeActionsThroughTheStart()
         {
-            using (var db = new TestDb(File.ReadAllText("../../../../../examples/KDHost/demo.sql")))
+            using (var db = TestDb.Demo())
             {
                 var session = new KDServiceContext();
                 Func<string, string, ReturnResult> call = (action, json) => KDServiceHost.Invoke(session, "NewCode", action, json);
@@ -134,8 +133,7 @@ namespace Kingdee.K3.BD.NewCode.Tests
             var component = typeof(RecordHook).FullName + ", " + typeof(RecordHook).Assembly.GetName().Name;
             var rows = string.Join(",", new[] { "INVOKE ORDER.list", "BEFORE_INVOKE *", "BEFORE_INVOKE ORDER.*", "AFTER_INVOKE ORDER.*", "AFTER_INVOKE *", "AFTER_INVOKE OTHER.*" }
                 .Select((p, i) => string.Format("('M{0}', '{1}', 'COMPONENT', '{2}', '{3}', '2026-01-01 10:00:00')", i, p.Split(' ')[1], p.Split(' ')[0], component)));
-            using (new TestDb(File.ReadAllText("../../../../../examples/KDHost/demo.sql")
-                + "INSERT INTO T_RXJD_NCGD_WEBAPISET (FID, FNUMBER, FMETHODTYPE, FEVENTTYPE, FCOMPONENT, FMODIFYDATE) VALUES " + rows + ";"
+            using (TestDb.Demo("INSERT INTO T_RXJD_NCGD_WEBAPISET (FID, FNUMBER, FMETHODTYPE, FEVENTTYPE, FCOMPONENT, FMODIFYDATE) VALUES " + rows + ";"
                 + "INSERT INTO T_FENNORO_NCGD_WEBAPIALIAS (FID, FNAME, FALIAS) VALUES ('A1', 'ORDER.list', 'orders');"))
             {
                 var session = new KDServiceContext();

@@ -29,10 +29,6 @@ namespace Kingdee.K3.BD.NewCode.Core
             set { _items[key] = value; }
         }
 
-        public IEnumerable<string> Keys => _items.Keys;
-
-        public bool Contains(string key) => _items.ContainsKey(key);
-
         public T Get<T>(string key) => TypeConvert.Converter<T>(this[key]);
     }
 

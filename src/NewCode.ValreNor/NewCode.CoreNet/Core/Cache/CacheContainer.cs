@@ -32,11 +32,8 @@ namespace Kingdee.K3.BD.NewCode.Core.Cache
 
         private readonly ConcurrentDictionary<string, object> _items = new ConcurrentDictionary<string, object>();
 
-        public string Name { get; private set; }
-
-        private CacheContainer(string name)
+        private CacheContainer()
         {
-            Name = name;
         }
 
         public static CacheContainer GetContainer(string name)
@@ -48,13 +45,13 @@ namespace Kingdee.K3.BD.NewCode.Core.Cache
         {
             if (isolation == CacheIsolations.Service)
             {
-                return _services.GetOrAdd(name, p => new CacheContainer(p));
+                return _services.GetOrAdd(name, p => new CacheContainer());
             }
             var map = isolation == CacheIsolations.Thread ? (_threads ?? (_threads = new Dictionary<string, CacheContainer>()))
                 : (_scopeds ?? (_scopeds = new Dictionary<string, CacheContainer>()));
             if (!map.TryGetValue(name, out CacheContainer container))
             {
-                container = map[name] = new CacheContainer(name);
+                container = map[name] = new CacheContainer();
             }
             return container;
         }

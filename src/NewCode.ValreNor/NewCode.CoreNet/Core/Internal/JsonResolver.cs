@@ -43,19 +43,11 @@ namespace Kingdee.K3.BD.NewCode.Core.Internal
             return true;
         }
 
-        public override bool TryConvert(ConvertBinder binder, out object result)
-        {
-            result = _token.ToObject(binder.Type);
-            return true;
-        }
-
         public IEnumerator GetEnumerator()
         {
             var items = _token is JObject ? ((JObject)_token).Properties().Select(p => (object)p.Name) : _token.Children().Select(Wrap);
             return items.ToList().GetEnumerator();
         }
-
-        public int Count => _token is JObject ? ((JObject)_token).Count : _token.Children().Count();
 
         public override string ToString()
         {

@@ -116,8 +116,6 @@ namespace Kingdee.K3.BD.NewCode.Core.Txtact
     {
         private readonly List<KeyValuePair<int, object>> _items = new List<KeyValuePair<int, object>>();
 
-        public int Count => _items.Count;
-
         public void Add(int level, object item)
         {
             _items.Add(new KeyValuePair<int, object>(level, item));

@@ -4,8 +4,6 @@ namespace Kingdee.K3.BD.NewCode.Core.Web.Internal
     {
         public object Context { get; set; }
 
-        public string Action { get; set; }
-
         public string Params { get; set; }
 
         public IRequestUser User { get; set; }
@@ -18,7 +16,7 @@ namespace Kingdee.K3.BD.NewCode.Core.Web.Internal
     {
         public virtual IRequestContext Create(HttpService service, object context, string action, string param)
         {
-            var request = new DefaultRequestContext { Context = context, Action = action, Params = param };
+            var request = new DefaultRequestContext { Context = context, Params = param };
             ParserUser(service, request);
             return request;
         }
