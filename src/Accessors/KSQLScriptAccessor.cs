@@ -421,7 +421,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
             action(p => "", p => prmKey, p => p is HeadEntity);
             action(p => "FBillHead", p => prmKey, p => p is SubHeadEntity);
             action(p => "FBillHead", p => prmKey, p => p is EntryEntity && !(p is HeadEntity) && !(p is SubHeadEntity) && !(p is SubEntryEntity));
-            action(p => (p as SubEntryEntity).ParentEntityKey, p => (p as SubEntryEntity).EntryPkFieldName, p => p is SubEntryEntity);
+            action(p => (p as SubEntryEntity).ParentEntityKey, p => (p as SubEntryEntity).ParentEntity.EntryPkFieldName, p => p is SubEntryEntity);
             return list;
         }
 
@@ -459,11 +459,11 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                         string condition = string.Empty;
                         if (Util.IsNumeric(pk))
                         {
-                            condition = $"{entity.EntryPkFieldName} = {pk}";
+                            condition = $"{info.GetForm().PkFieldName} = {pk}";
                         }
                         else
                         {
-                            condition = $"{entity.EntryPkFieldName} = '{Convert.ToString(pk).Replace("'", "''")}'";
+                            condition = $"{info.GetForm().PkFieldName} = '{Convert.ToString(pk).Replace("'", "''")}'";
                         }
 
                         if (entity is SubEntryEntity)
@@ -472,13 +472,13 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                             string parentCondition;
                             if (Util.IsNumeric(pk))
                             {
-                                parentCondition = $"{parent.EntryPkFieldName} = {pk}";
+                                parentCondition = $"{info.GetForm().PkFieldName} = {pk}";
                             }
                             else
                             {
-                                parentCondition = $"{parent.EntryPkFieldName} = '{Convert.ToString(pk).Replace("'", "''")}'";
+                                parentCondition = $"{info.GetForm().PkFieldName} = '{Convert.ToString(pk).Replace("'", "''")}'";
                             }
-                            condition = $" {entity.EntryPkFieldName} IN(SELECT {entity.EntryPkFieldName} FROM {parent.TableName} WHERE {parentCondition})";
+                            condition = $" {parent.EntryPkFieldName} IN(SELECT {parent.EntryPkFieldName} FROM {parent.TableName} WHERE {parentCondition})";
                         }
 
                         sb.AppendFormat("DELETE FROM {0} WHERE {1};", main, condition).AppendLine();

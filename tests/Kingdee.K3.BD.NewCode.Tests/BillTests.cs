@@ -33,6 +33,19 @@ namespace Kingdee.K3.BD.NewCode.Tests
         [MetadataProperty("FNote", OpActions.MustInput)] public string Note { get; set; }
     }
 
+    [Metadata("DEMO_IN")]
+    public class DemoIn
+    {
+        [MetadataProperty("FRemark")] public string Remark { get; set; }
+        [MetadataEntity("FInEntity")] public List<DemoInRow> Rows { get; set; }
+    }
+
+    public class DemoInRow
+    {
+        [MetadataProperty("FMaterialId", OpValues.Number)] public string Material { get; set; }
+        [MetadataProperty("FQty")] public decimal Qty { get; set; }
+    }
+
     public class BillTests
     {
         private static DemoBill Bill(string mainMaterial = "M002", params DemoRow[] rows) => new DemoBill
@@ -61,6 +74,11 @@ namespace Kingdee.K3.BD.NewCode.Tests
                 Assert.True(accessor.Save().IsSuccess);
                 rows = (DynamicObjectCollection)Load(db, "NEW01")["FEntity"];
                 Assert.Equal(new object[] { kept, 9m, "c" }, new[] { Assert.Single(rows)["Id"], rows[0]["Qty"], rows[0]["Note"] });
+
+                var inbound = MetadataStoreAccessor.Automation(db.Context, new DemoIn { Remark = "无编号", Rows = new List<DemoInRow> { new DemoInRow { Material = "M001", Qty = 1 }, new DemoInRow { Material = "M002", Qty = 2 } } });
+                Assert.True(inbound.Save().IsSuccess);
+                Assert.Equal("无编号|11 1,12 2", KSql.ExecuteScalar<string>(db.Context,
+                    "SELECT h.FREMARK || '|' || GROUP_CONCAT(e.FMATERIALID || ' ' || CAST(e.FQTY AS INT)) FROM T_DEMO_IN h JOIN T_DEMO_INENTRY e ON e.FID = h.FID GROUP BY h.FID"));
             }
         }
 

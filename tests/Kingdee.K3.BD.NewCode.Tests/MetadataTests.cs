@@ -74,12 +74,15 @@ namespace Kingdee.K3.BD.NewCode.Tests
                 var insert = KSQLScriptAccessor.GenFormInsertScript(db.Context, "DEMO_BILL", new object[] { 1001 });
                 Assert.Contains("{ts'2026-03-01 00:00:00'}", insert);
                 var delete = KSQLScriptAccessor.GenFormDeleteScript(db.Context, "DEMO_BILL", new object[] { 1001 });
-                Assert.StartsWith("DELETE FROM T_DEMO_BILLENTRY WHERE FENTRYID = 1001;", delete);
 
                 KSql.Execute(db.Context, "DELETE FROM T_DEMO_BILLENTRY; DELETE FROM T_DEMO_BILL");
                 KSql.Execute(db.Context, insert);
                 Assert.Equal("DB001 2026-03-01 00:00:00 首单|5 一,2.5 二", KSql.ExecuteScalar<string>(db.Context,
                     "SELECT (SELECT FBILLNO || ' ' || FDATE || ' ' || FREMARK FROM T_DEMO_BILL) || '|' || (SELECT GROUP_CONCAT(FQTY || ' ' || FNOTE) FROM T_DEMO_BILLENTRY)"));
+                KSql.Execute(db.Context, "INSERT INTO T_DEMO_BILL (FID, FBILLNO) VALUES (1002, 'DB002'); INSERT INTO T_DEMO_BILLENTRY (FENTRYID, FID) VALUES (1001, 1002)");
+                KSql.Execute(db.Context, delete);
+                Assert.Equal("1002|1001 1002", KSql.ExecuteScalar<string>(db.Context,
+                    "SELECT (SELECT GROUP_CONCAT(FID) FROM T_DEMO_BILL) || '|' || (SELECT GROUP_CONCAT(FENTRYID || ' ' || FID) FROM T_DEMO_BILLENTRY)"));
 
                 var rows = KSQLScriptAccessor.GenInsertScript(db.Context, "T_DEMO_UNIT", "FUNITID, FNUMBER", "FUNITID = 2", "FUNITID");
                 Assert.Equal("INSERT INTO T_DEMO_UNIT (FUNITID, FNUMBER) VALUES (2, N'kg');", rows.Trim());

@@ -71,8 +71,8 @@ namespace Kingdee.K3.BD.NewCode.Tests
                 + System("1", "SC", "Mode", "sys") + User("U1", "SC", "SC007", "Mode", "scan") + System("2", "SC", "Title", "/*script*/sc.FName + '@' + sc.FBillNo")))
             {
                 db.Context.DBId = Guid.NewGuid().ToString();
-                Assert.Equal("scan", MajorParamAccessor.Get<string>(db.Context, MajorSection.SC, "Mode", 7));
                 Assert.Equal("scan", MajorParamAccessor.Get<string>(db.Context, MajorSection.SC, "Mode", "SC007"));
+                Assert.Equal("scan", MajorParamAccessor.Get<string>(db.Context, MajorSection.SC, "Mode", 7));
                 Assert.Equal("sys", MajorParamAccessor.Get<string>(db.Context, MajorSection.SC, "Mode", 8));
                 Assert.Equal("入库扫描@SC007", MajorParamAccessor.Get<string>(db.Context, MajorSection.SC, "Title", "7"));
             }

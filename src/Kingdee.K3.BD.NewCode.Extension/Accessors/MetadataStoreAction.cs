@@ -748,7 +748,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                 Kingdee.BOS.Core.Metadata.FormMetadata formMeta = Kingdee.BOS.ServiceHelper.MetaDataServiceHelper.GetFormMetaData(context, o.FormId);
                 Kingdee.BOS.Core.Metadata.FieldElement.Field field = formMeta.BusinessInfo.GetBillNoField();
                 o.PkCode = TryGetAndRemoveField(o, field.Key);
-                o.Properties.Add(o.PkCode);
+                if (o.PkCode != null) o.Properties.Add(o.PkCode);
 
                 // 提前OrgId
                 field = formMeta.BusinessInfo.MainOrgField;

@@ -13,9 +13,13 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
     /// </summary>
     public static class Util
     {
+        /// <summary>
+        /// 按值转换，不能转换时为类型默认值。
+        /// </summary>
         public static T Convert<T>(this object value)
         {
-            return TypeConvert.Converter<T>(value);
+            try { return TypeConvert.Converter<T>(value); }
+            catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException || ex is ArgumentException) { return default(T); }
         }
 
         /// <summary>
