@@ -94,11 +94,9 @@ namespace Kingdee.BOS.Core.Bill
         public BillOpenParameter(string formId, string layoutId)
         {
             FormId = formId;
-            LayoutId = layoutId;
         }
 
         public string FormId { get; private set; }
-        public string LayoutId { get; private set; }
         public Context Context { get; set; }
         public string ServiceName { get; set; }
         public string PageId { get; set; }

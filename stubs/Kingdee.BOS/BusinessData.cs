@@ -212,8 +212,7 @@ namespace Kingdee.BOS.ServiceHelper
             if (isNew) data["Id"] = DBServiceHelper.GetSequenceInt64(ctx, info.Head.TableName, 1).First();
             var pk = data["Id"];
             // 新单取操作的状态，暂存的单据保存后为创建，其余保持库中的状态。
-            var hasStatus = DBServiceHelper.IsExistTableField(ctx, info.Head.TableName, STATUS);
-            var current = isNew || !hasStatus ? null : DBUtils.ExecuteScalar<string>(ctx,
+            var current = isNew ? null : DBUtils.ExecuteScalar<string>(ctx,
                 string.Format("SELECT {0} FROM {1} WHERE {2} = @pk", STATUS, info.Head.TableName, form.PkFieldName), null, P(pk).ToArray());
             var next = IsEmpty(current) || (status == "A" && current == "Z") ? status : current;
             var statusField = info.Head.Fields.FirstOrDefault(p => string.Equals(p.FieldName, STATUS, StringComparison.OrdinalIgnoreCase));
@@ -222,7 +221,7 @@ namespace Kingdee.BOS.ServiceHelper
             {
                 var values = Values(entity, data);
                 values[form.PkFieldName] = pk;
-                if (entity is HeadEntity && hasStatus) values[STATUS] = next;
+                if (entity is HeadEntity) values[STATUS] = next;
                 if (!isNew) DBUtils.Execute(ctx, string.Format("DELETE FROM {0} WHERE {1} = @pk", entity.TableName, form.PkFieldName), P(pk));
                 Insert(ctx, entity.TableName, values);
                 WriteTexts(ctx, entity, data, pk);
@@ -333,17 +332,15 @@ namespace Kingdee.BOS.ServiceHelper
             var result = new OperationResult();
             var table = info.Head.TableName;
             var pkName = info.GetForm().PkFieldName;
-            var hasStatus = DBServiceHelper.IsExistTableField(ctx, table, STATUS);
             foreach (var pk in pkIds)
             {
-                var current = hasStatus ? DBUtils.ExecuteScalar<string>(ctx, string.Format("SELECT {0} FROM {1} WHERE {2} = @pk", STATUS, table, pkName), null, P(pk).ToArray())
-                    : DBUtils.ExecuteScalar<string>(ctx, string.Format("SELECT {0} FROM {1} WHERE {0} = @pk", pkName, table), null, P(pk).ToArray()) == null ? null : from[0];
+                var current = DBUtils.ExecuteScalar<string>(ctx, string.Format("SELECT {0} FROM {1} WHERE {2} = @pk", STATUS, table, pkName), null, P(pk).ToArray());
                 if (current == null || !from.Contains(current))
                 {
                     result.ValidationErrors.Add(new ValidationErrorInfo { BillPKID = pk, Message = current == null ? string.Format("单据 {0} 不存在！", pk) : string.Format("单据状态不允许{0}！", operation) });
                     continue;
                 }
-                if (hasStatus) DBUtils.Execute(ctx, string.Format("UPDATE {0} SET {1} = '{2}' WHERE {3} = @pk", table, STATUS, target, pkName), P(pk));
+                DBUtils.Execute(ctx, string.Format("UPDATE {0} SET {1} = '{2}' WHERE {3} = @pk", table, STATUS, target, pkName), P(pk));
                 result.OperateResult.Add(new OperateResult { PKValue = pk, SuccessStatus = true, Message = operation + "成功" });
             }
             result.IsSuccess = result.ValidationErrors.Count == 0;

@@ -22,13 +22,11 @@ namespace Kingdee.BOS.Core.List
         {
             PrimaryKeyValue = primaryKeyValue;
             EntryPrimaryKeyValue = entryPrimaryKeyValue;
-            RowKey = rowKey;
             FormId = formId;
         }
 
         public string PrimaryKeyValue { get; private set; }
         public string EntryPrimaryKeyValue { get; private set; }
-        public int RowKey { get; private set; }
         public string FormId { get; private set; }
         public string EntryEntityKey { get; set; }
     }

@@ -17,14 +17,13 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
 
     public class DynamicProperty
     {
-        public DynamicProperty(string name, Type propertyType, int ordinal)
+        public DynamicProperty(string name, Type propertyType)
         {
-            Name = name; PropertyType = propertyType; Ordinal = ordinal;
+            Name = name; PropertyType = propertyType;
         }
 
         public string Name { get; private set; }
         public Type PropertyType { get; private set; }
-        public int Ordinal { get; private set; }
         public bool IsReadOnly { get; set; }
         /// <summary>集合属性的元素类型。</summary>
         public DynamicObjectType ItemType { get; set; }
@@ -68,7 +67,7 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
 
         public DynamicProperty RegisterSimpleProperty(string name, Type type)
         {
-            var property = new DynamicProperty(name, type, Properties.Count);
+            var property = new DynamicProperty(name, type);
             Properties.Add(property);
             return property;
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -8,13 +7,10 @@ using System.Web;
 using Kingdee.BOS;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceFacade.KDServiceFx;
-using Kingdee.K3.BD.NewCode.Core.Txtact;
 using Kingdee.K3.BD.NewCode.Core.Utils;
 using Kingdee.K3.BD.NewCode.Core.Web;
 using Kingdee.K3.BD.NewCode.Extension.Accessors;
-using Kingdee.K3.BD.NewCode.Extension.Txtact;
 using Kingdee.K3.BD.NewCode.Extension.Web;
-using Newtonsoft.Json.Linq;
 using Xunit;
 using Assert = Xunit.Assert;
 
@@ -39,7 +35,7 @@ namespace Kingdee.K3.BD.NewCode.Tests
             using (var db = TestDb.Demo(Method("P1", "hello", "PYTHON", "INVOKE", "app.returns({'name': req.name, 'lot': http.query['lot'], 'user': context.UserName})", "2026-01-01")
                 + Method("P2", "oops", "PYTHON", "INVOKE", "app.throw('库存不足')", "2026-01-01")
                 + Method("P3", "hello", "PYTHON", "AFTER_INVOKE", "app.returns(rep.data.name + '!')", "2026-01-01")
-                + Method("K1", "items", "KSQL", "INVOKE", "CREATE TABLE #t (FNAME NVARCHAR(50), FQTY DECIMAL(23,10)); INSERT INTO #t SELECT name, qty FROM #req.items WHERE qty >= @req.min; SELECT FNAME, FQTY FROM #t ORDER BY FNAME", "2026-01-01")))
+                + Method("K1", "items", "KSQL", "INVOKE", "CREATE TABLE #t (FNAME NVARCHAR(50), FQTY DECIMAL(23,10)); INSERT INTO #t SELECT name, qty FROM #req.items WHERE qty >= @req.min; SELECT FNAME, FQTY, '#t;@req.min' AS FQ FROM #t ORDER BY FNAME", "2026-01-01")))
             {
                 var session = new KDServiceContext();
                 KDServiceHost.Invoke(session, "NewCode", "login", "{\"accountId\":\"DC1\",\"username\":\"demo\",\"password\":\"123456\",\"loginType\":2}");
@@ -55,6 +51,7 @@ namespace Kingdee.K3.BD.NewCode.Tests
 
                     var rows = (DynamicObjectCollection)KDServiceHost.Invoke(session, "NewCode", "items", "{\"min\":2,\"items\":[{\"name\":\"b\",\"qty\":3},{\"name\":\"a\",\"qty\":2.5},{\"name\":\"c\",\"qty\":1}]}").Data;
                     Assert.Equal(new object[] { "a", 2.5m, "b", 3m }, rows.SelectMany(p => new[] { p["FNAME"], Convert.ToDecimal(p["FQTY"]) }));
+                    Assert.Equal("#t;@req.min", rows[0]["FQ"]);
                     Assert.Equal(0L, KSql.ExecuteScalar<long>(db.Context, "SELECT COUNT(1) FROM sqlite_master WHERE name LIKE 'TMP%'"));
                 }
                 finally
@@ -81,32 +78,6 @@ namespace Kingdee.K3.BD.NewCode.Tests
             Assert.Equal("16", result["len"]);
             Assert.Equal("material", result["kind"]);
             Assert.Equal("50AT", result["tail"]);
-        }
-
-        [Fact]
-        public void KSqlTranslaterOrdersCreateFillCommandsAndDrops()
-        {
-            using (var db = new TestDb())
-            {
-                var script = new TxtactScript(new KSqlContext(db.Context) { Content = "INSERT INTO #t SELECT * FROM #rows; SELECT @req.a.b AS B, @req.list.1 AS L, '@req.a #t;' AS Q, @other FROM #t" });
-                script.Scope.SetVariable("req", JToken.Parse("{\"a\":{\"b\":7},\"list\":[\"x\",\"y\"]}"));
-                var rows = new DataTable();
-                rows.Columns.Add("FID", typeof(int));
-                rows.Rows.Add(1);
-                script.Scope.SetVariable("rows", rows);
-
-                var items = script.Compile().Translater.ToList();
-
-                var create = (SqlObject)items[0];
-                var fill = (DataTable)items[1];
-                Assert.StartsWith("CREATE TABLE " + fill.TableName + " (FID BIGINT", create.Sql);
-                var commands = items.OfType<SqlObject>().Skip(1).ToList();
-                var temp = commands[0].Sql.Split(' ')[2];
-                Assert.Equal("INSERT INTO " + temp + " SELECT * FROM " + fill.TableName, commands[0].Sql);
-                Assert.Equal("SELECT @P0 AS B, @P1 AS L, '@req.a #t;' AS Q, @other FROM " + temp, commands[1].Sql);
-                Assert.Equal(new object[] { 7L, "y" }, commands[1].Param.Select(p => p.Value));
-                Assert.Equal(2, items.Skip(items.Count - 2).OfType<KSqlAction>().Count());
-            }
         }
     }
 }

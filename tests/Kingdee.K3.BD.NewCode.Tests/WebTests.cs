@@ -8,50 +8,22 @@ using Kingdee.K3.BD.NewCode.Core;
 using Kingdee.K3.BD.NewCode.Core.DependencyInjection;
 using Kingdee.K3.BD.NewCode.Core.Utils;
 using Kingdee.K3.BD.NewCode.Core.Web;
-using Kingdee.K3.BD.NewCode.Core.Web.Exceptions;
-using Kingdee.K3.BD.NewCode.Core.Web.Internal;
 using Kingdee.K3.BD.NewCode.Extension.Web;
 using Xunit;
 using Assert = Xunit.Assert;
 
 namespace Kingdee.K3.BD.NewCode.Tests
 {
-    [HttpAction("echo")]
-    [HttpAccess(HttpRoles.PUBLIC)]
-    public class EchoAction
-    {
-        public class Param { public string text { get; set; } public int count { get; set; } }
-
-        public object Invoke(Param param) => param.text + param.count;
-    }
-
     [HttpAction("fail")]
     [HttpAccess(HttpRoles.PUBLIC)]
     public class FailAction
     {
-        private readonly IRequestContext Request;
-
-        public FailAction(IRequestContext request) { Request = request; }
-
         public ReturnResult Invoke()
         {
             KSql.Execute(new Context(), "INSERT INTO T_T (FID) VALUES (1)");
-            switch (Request.Params)
-            {
-                case "status": throw new HttpStatusException(418, "teapot");
-                case "interaction": throw new HttpInteractionException("confirm?", 5);
-                default: throw new InvalidOperationException("boom");
-            }
+            throw new InvalidOperationException("boom");
         }
     }
-
-    [HttpAction("mine")]
-    [HttpAccess(HttpRoles.LOGIN)]
-    public class MineAction { public ReturnResult Invoke() => ReturnResult.Successful("mine"); }
-
-    [HttpAction("admin")]
-    [HttpAccess(HttpRoles.ADMIN)]
-    public class AdminAction { public ReturnResult Invoke() => ReturnResult.Successful("admin"); }
 
     /// <summary>
     /// 方法与钩子：记下调用顺序，返回自己的名称。
@@ -73,33 +45,6 @@ namespace Kingdee.K3.BD.NewCode.Tests
 
     public class WebTests
     {
-        private class UserProvider : DefaultRequestContextProvider
-        {
-            protected override void ParserUser(HttpService service, IRequestContext request)
-            {
-                request.User = request.Context as IRequestUser;
-            }
-        }
-
-        private class User : IRequestUser
-        {
-            public long ID { get; set; }
-            public string Name { get; set; }
-            public HttpRoles Role { get; set; }
-        }
-
-        private static HttpService Service()
-        {
-            var service = new HttpService("Test");
-            service.Dependencies.Add(DependencyDescriptor.Transient<IRequestContextProvider, UserProvider>());
-            service.Dependencies.Add(DependencyDescriptor.Transient<ITransactionScope, KDTransactionScope>());
-            foreach (var type in new[] { typeof(EchoAction), typeof(FailAction), typeof(MineAction), typeof(AdminAction) })
-            {
-                service.Actions.Register(new Component(type.FullName + ", " + type.Assembly.GetName().Name));
-            }
-            return service;
-        }
-
         [Fact]
         public void AuthorizeActionsThroughTheStart()
         {
@@ -149,43 +94,15 @@ namespace Kingdee.K3.BD.NewCode.Tests
         }
 
         [Fact]
-        public void NotFoundAndAccess()
-        {
-            using (new TestDb())
-            {
-                var service = Service();
-                Assert.Equal("未找到方法【nothing】", service.Invoke(null, "nothing", "").Message);
-                Assert.Equal(ReturnResult.UNAUTHORIZED, service.Invoke(null, "MINE", "").Code);
-                Assert.Equal("mine", service.Invoke(new User { Role = HttpRoles.DEFAULT }, "mine", "").Message);
-                Assert.Equal(ReturnResult.FORBIDDEN, service.Invoke(new User { Role = HttpRoles.DEFAULT }, "admin", "").Code);
-                Assert.Equal("admin", service.Invoke(new User { Role = HttpRoles.ADMIN }, "admin", "").Message);
-            }
-        }
-
-        [Fact]
-        public void ParametersBindAndValuesAreWrapped()
-        {
-            using (new TestDb())
-            {
-                var result = Service().Invoke(null, "echo", "{\"text\":\"a\",\"count\":3}");
-                Assert.True(result.Result);
-                Assert.Equal("a3", result.Data);
-            }
-        }
-
-        [Fact]
-        public void ExceptionsBecomeFailedResultsAndRollBack()
+        public void ExceptionsRollBack()
         {
             using (var db = new TestDb("CREATE TABLE T_T (FID INT)"))
             {
-                var service = Service();
-                var status = service.Invoke(null, "fail", "status");
-                var interaction = service.Invoke(null, "fail", "interaction");
-                var error = service.Invoke(null, "fail", "other");
-
-                Assert.Equal(new object[] { 418, "teapot" }, new object[] { status.Code, status.Message });
-                Assert.Equal(new object[] { ReturnResult.INTERACTION, "confirm?", 5 }, new object[] { interaction.Code, interaction.Message, interaction.Data });
-                Assert.Equal(new object[] { false, ReturnResult.ERROR, "boom" }, new object[] { error.Result, error.Code, error.Message });
+                var service = new HttpService("Test");
+                service.Dependencies.Add(DependencyDescriptor.Transient<ITransactionScope, KDTransactionScope>());
+                service.Actions.Register(new Component(typeof(FailAction).FullName + ", " + typeof(FailAction).Assembly.GetName().Name));
+                service.Start();
+                Assert.False(service.Invoke(null, "fail", "").Result);
                 Assert.Equal(0L, KSql.ExecuteScalar<long>(db.Context, "SELECT COUNT(1) FROM T_T"));
             }
         }

@@ -1185,7 +1185,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
             // 防止程序运行的时候出现无法释放问题导致其他问题。
             catch (Exception ex)
             {
-                Kingdee.BOS.Log.Logger.Error("BarCode", "MetadataStoreAccessor Dispose Error.", ex);
+                Logger.Error("BarCode", "MetadataStoreAccessor Dispose Error.", ex);
             }
         }
         #endregion

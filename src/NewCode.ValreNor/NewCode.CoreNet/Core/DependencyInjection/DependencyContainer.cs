@@ -93,8 +93,7 @@ namespace Kingdee.K3.BD.NewCode.Core.DependencyInjection
         {
             if (_scoped.Value.TryGetValue(type, out object value)) return value;
             if (type.IsValueType || type == typeof(string)) return null;
-            try { return GetService(type); }
-            catch (Exception) { return null; }
+            return GetService(type);
         }
     }
 }

@@ -21,8 +21,6 @@ namespace Kingdee.K3.BD.NewCode.Core.Internal
             _token = token ?? new JObject();
         }
 
-        public JToken Token => _token;
-
         private static object Wrap(JToken token)
         {
             if (token == null || token.Type == JTokenType.Null || token.Type == JTokenType.Undefined) return null;

@@ -55,18 +55,13 @@ namespace Kingdee.K3.BD.NewCode.Core.Txtact
         }
 
         /// <summary>
-        /// 在脚本变量中执行，返回表达式脚本的值，否则为 null；脚本设置的变量写回 Scope。
+        /// 在脚本变量中执行，返回表达式脚本的值，否则为 null。
         /// </summary>
         public override object Execute()
         {
             var scope = _engine.CreateScope();
             foreach (var name in Scope.Names) scope.SetVariable(name, Scope.GetVariable(name));
-            var result = _code.Execute(scope);
-            foreach (var name in scope.GetVariableNames())
-            {
-                if (!name.StartsWith("__")) Scope.SetVariable(name, scope.GetVariable(name));
-            }
-            return result;
+            return _code.Execute(scope);
         }
     }
 }

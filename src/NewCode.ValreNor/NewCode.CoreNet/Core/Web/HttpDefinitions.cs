@@ -155,17 +155,12 @@ namespace Kingdee.K3.BD.NewCode.Core.Web
     {
         private readonly HashSet<string> _flags = new HashSet<string>();
 
-        public void UseKingdeeExtension(bool value = true) => Set("KingdeeExtension", value);
+        public void UseKingdeeExtension() => _flags.Add("KingdeeExtension");
 
         public bool IsUseKingdeeExtension() => _flags.Contains("KingdeeExtension");
 
-        public void UseKingdeeLicense(bool value = true) => Set("KingdeeLicense", value);
+        public void UseKingdeeLicense() => _flags.Add("KingdeeLicense");
 
         public bool IsUseKingdeeLicense() => _flags.Contains("KingdeeLicense");
-
-        private void Set(string name, bool value)
-        {
-            if (value) _flags.Add(name); else _flags.Remove(name);
-        }
     }
 }

@@ -100,7 +100,6 @@ namespace Kingdee.K3.BD.NewCode.Core.Web
         /// <param name="param">请求的 JSON</param>
         public ReturnResult Invoke(object context, string action, string param)
         {
-            Start();
             ILogger outer = null;
             try
             {

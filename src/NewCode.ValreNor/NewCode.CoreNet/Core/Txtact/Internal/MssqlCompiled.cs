@@ -22,9 +22,9 @@ namespace Kingdee.K3.BD.NewCode.Core.Txtact.Internal
         public string TableName { get; set; }
 
         /// <summary>
-        /// 作用域中的行（JArray 或 DataTable），临时表为 null。
+        /// 作用域中的行，临时表为 null。
         /// </summary>
-        public object Rows { get; set; }
+        public JArray Rows { get; set; }
 
         /// <summary>
         /// 数据容器要写入的数据。
@@ -112,9 +112,8 @@ namespace Kingdee.K3.BD.NewCode.Core.Txtact.Internal
         {
             if (path.Count == 0 || !scope.ContainsVariable(path[0])) return null;
             object value = scope.GetVariable(path[0]);
-            if (path.Count == 1 && value is DataTable) return value;
-            if (value == null || value is DataTable) return null;
-            var token = value as JToken ?? (value is JsonResolver ? ((JsonResolver)value).Token : JToken.Parse(JsonConvert.Serialize(value)));
+            if (value == null) return null;
+            var token = value as JToken ?? JToken.Parse(JsonConvert.Serialize(value));
             foreach (var name in path.Skip(1))
             {
                 if (token is JObject) token = ((JObject)token).GetValue(name, StringComparison.OrdinalIgnoreCase);

@@ -23,9 +23,9 @@ namespace Kingdee.K3.BD.NewCode.Core.Txtact.Internal
                 for (int n = parts.Length; n >= 1; n--)
                 {
                     var rows = MssqlCompiled.Resolve(compile.Scope, parts.Take(n).ToList());
-                    if (rows is JArray || rows is DataTable)
+                    if (rows is JArray)
                     {
-                        variable = new PlaceHolderVariable { Name = string.Join(".", parts.Take(n)), Rows = rows };
+                        variable = new PlaceHolderVariable { Name = string.Join(".", parts.Take(n)), Rows = (JArray)rows };
                         break;
                     }
                 }
@@ -56,7 +56,7 @@ namespace Kingdee.K3.BD.NewCode.Core.Txtact.Internal
         {
             foreach (var variable in (compile as MssqlCompiled).Variables.Where(p => p.IsContainer))
             {
-                variable.Data = variable.Rows is DataTable ? ((DataTable)variable.Rows).Copy() : ToTable((JArray)variable.Rows);
+                variable.Data = ToTable(variable.Rows);
             }
         }
 
