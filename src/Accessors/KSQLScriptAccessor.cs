@@ -481,22 +481,23 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                             condition = $" {parent.EntryPkFieldName} IN(SELECT {parent.EntryPkFieldName} FROM {parent.TableName} WHERE {parentCondition})";
                         }
 
-                        sb.AppendFormat("DELETE FROM {0} WHERE {1};", main, condition).AppendLine();
+                        var dependent = entity is HeadEntity ? condition : $"{entity.EntryPkFieldName} IN(SELECT {entity.EntryPkFieldName} FROM {main} WHERE {condition})";
                         if (entity.Fields.FirstOrDefault(p => p is MultiLangTextField) != null)
                         {
-                            sb.AppendFormat("DELETE FROM {0}_L WHERE {1};", main, condition).AppendLine();
+                            sb.AppendFormat("DELETE FROM {0}_L WHERE {1};", main, dependent).AppendLine();
                         }
                         if (entity.SplitTables != null && entity.SplitTables.Count > 0)
                         {
                             foreach (var shard in entity.SplitTables)
                             {
-                                sb.AppendFormat("DELETE FROM {0}_{2} WHERE {1};", main, condition, shard.Suffix).AppendLine();
+                                sb.AppendFormat("DELETE FROM {0}_{2} WHERE {1};", main, dependent, shard.Suffix).AppendLine();
                             }
                         }
                         if (binder != null)
                         {
-                            sb.AppendFormat("DELETE FROM {0} WHERE {1};", binder.TableName, condition).AppendLine();
+                            sb.AppendFormat("DELETE FROM {0} WHERE {1};", binder.TableName, dependent).AppendLine();
                         }
+                        sb.AppendFormat("DELETE FROM {0} WHERE {1};", main, condition).AppendLine();
                     }
                 }
             }

@@ -92,6 +92,24 @@ namespace Kingdee.K3.BD.NewCode.Tests
         }
 
         [Fact]
+        public void DeleteScriptRemovesEntryLanguageAndLinkRowsByTheEntryKey()
+        {
+            using (var db = new TestDb(@"CREATE TABLE T_DX (FID INT, FNAME NVARCHAR(50)); CREATE TABLE T_DX_L (FPKID VARCHAR(36), FID INT, FLOCALEID INT, FNAME NVARCHAR(50));
+CREATE TABLE T_DXENTRY (FENTRYID INT, FID INT); CREATE TABLE T_DXENTRY_L (FPKID VARCHAR(36), FENTRYID INT, FLOCALEID INT, FNOTE NVARCHAR(50));
+CREATE TABLE T_DXENTRY_LK (FLINKID INT, FENTRYID INT);
+INSERT INTO T_META_OBJECTTYPE (FID, FKERNELXML) VALUES ('DX', '<Form Id=""DX"" Pk=""FID""><Entity Key=""FBillHead"" Type=""Head"" Table=""T_DX""><Field Key=""FName"" Type=""MultiLangText""/></Entity>
+  <Entity Key=""FEntity"" Type=""Entry"" Table=""T_DXENTRY"" Pk=""FENTRYID""><Field Key=""FNote"" Type=""MultiLangText""/></Entity><Link Parent=""FEntity"" Table=""T_DXENTRY_LK""/></Form>');
+INSERT INTO T_DX VALUES (1, 'a'), (2, 'b'); INSERT INTO T_DX_L VALUES ('1', 1, 2052, 'a'), ('2', 2, 2052, 'b');
+INSERT INTO T_DXENTRY VALUES (2, 1), (1, 2); INSERT INTO T_DXENTRY_L VALUES ('1', 2, 2052, 'x'), ('2', 1, 2052, 'y');
+INSERT INTO T_DXENTRY_LK VALUES (1, 2), (2, 1);"))
+            {
+                KSql.Execute(db.Context, KSQLScriptAccessor.GenFormDeleteScript(db.Context, "DX", new object[] { 1 }));
+                Assert.Equal("2|2|1|1|1", KSql.ExecuteScalar<string>(db.Context, "SELECT (SELECT GROUP_CONCAT(FID) FROM T_DX) || '|' || (SELECT GROUP_CONCAT(FID) FROM T_DX_L) || '|' || "
+                    + "(SELECT GROUP_CONCAT(FENTRYID) FROM T_DXENTRY) || '|' || (SELECT GROUP_CONCAT(FENTRYID) FROM T_DXENTRY_L) || '|' || (SELECT GROUP_CONCAT(FENTRYID) FROM T_DXENTRY_LK)"));
+            }
+        }
+
+        [Fact]
         public void FormExtensionImportsAndDeletes()
         {
             using (var db = TestDb.Demo())
