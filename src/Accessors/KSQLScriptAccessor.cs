@@ -469,16 +469,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                         if (entity is SubEntryEntity)
                         {
                             var parent = (entity as SubEntryEntity).ParentEntity;
-                            string parentCondition;
-                            if (Util.IsNumeric(pk))
-                            {
-                                parentCondition = $"{info.GetForm().PkFieldName} = {pk}";
-                            }
-                            else
-                            {
-                                parentCondition = $"{info.GetForm().PkFieldName} = '{Convert.ToString(pk).Replace("'", "''")}'";
-                            }
-                            condition = $" {parent.EntryPkFieldName} IN(SELECT {parent.EntryPkFieldName} FROM {parent.TableName} WHERE {parentCondition})";
+                            condition = $" {parent.EntryPkFieldName} IN(SELECT {parent.EntryPkFieldName} FROM {parent.TableName} WHERE {condition})";
                         }
 
                         var dependent = entity is HeadEntity ? condition : $"{entity.EntryPkFieldName} IN(SELECT {entity.EntryPkFieldName} FROM {main} WHERE {condition})";
