@@ -15,13 +15,13 @@ namespace Kingdee.BOS.App.Data
     public static partial class DBUtils
     {
         private static readonly HashSet<string> _prepared = new HashSet<string>();
-        private static string _dataSource;
+        private static readonly System.Threading.AsyncLocal<string> _dataSource = new System.Threading.AsyncLocal<string>();
 
-        /// <summary>SQLite 文件路径，默认取环境变量 KINGDEE_DB。</summary>
+        /// <summary>SQLite 文件路径，默认取环境变量 KINGDEE_DB；设定的值随调用链（含其启动的任务）流转。</summary>
         public static string DataSource
         {
-            get { return _dataSource ?? Environment.GetEnvironmentVariable("KINGDEE_DB"); }
-            set { _dataSource = value; }
+            get { return _dataSource.Value ?? Environment.GetEnvironmentVariable("KINGDEE_DB"); }
+            set { _dataSource.Value = value; }
         }
 
         private const string CATALOGUE = @"
