@@ -269,8 +269,12 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
             {
                 return;
             }
-            List<object> list = new List<object>();
-            primarys[e.Key] = list;
+            List<object> list;
+            if (!primarys.TryGetValue(e.Key, out list))
+            {
+                list = new List<object>();
+                primarys[e.Key] = list;
+            }
 
             string fnId;
             if (Util.IsNumeric(outId))
@@ -318,6 +322,11 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                             sbrow.Append("NULL, ");
                             continue;
                         }
+                        if (value is byte[])
+                        {
+                            sbrow.Append("0x").Append(BitConverter.ToString((byte[])value).Replace("-", "")).Append(", ");
+                            continue;
+                        }
 
                         if (new[] { "NVARCHAR", "NVARCHAR2", "VARGRAPHIC", "NCLOB" }.Contains(col.Type))
                         {
@@ -342,7 +351,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                         }
                         else
                         {
-                            string val = value.ToString();
+                            string val = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
                             if (val.Length == 0)
                                 val = " ";
                             sbrow.Append(val).Append(", ");

@@ -68,12 +68,13 @@ CREATE TABLE IF NOT EXISTS T_BAS_TEMPORARYTABLENAME (FTABLENAME VARCHAR(50) PRIM
         private static readonly Regex _top = new Regex(@"^(\s*SELECT\s+(?:DISTINCT\s+)?)TOP\s+(\d+)\s+", RegexOptions.IgnoreCase);
         private static readonly Regex _ts = new Regex(@"\{ts\s*'([^']*)'\}", RegexOptions.IgnoreCase);
         private static readonly Regex _n = new Regex(@"(?<![\w'])N'");
+        private static readonly Regex _hex = new Regex(@"(?<![\w'])0x([0-9A-Fa-f]+)\b");
         private static readonly Regex _if = new Regex(@"^\s*IF\s+(NOT\s+)?EXISTS\s*\(", RegexOptions.IgnoreCase);
 
-        /// <summary>KSQL 到 SQLite：只翻译 SQLite 没有的写法（SELECT TOP n、{ts'…'}、N'…'）。</summary>
+        /// <summary>KSQL 到 SQLite：只翻译 SQLite 没有的写法（SELECT TOP n、{ts'…'}、N'…'、0x…）。</summary>
         public static string Translate(string sql)
         {
-            sql = _n.Replace(_ts.Replace(sql, "'$1'"), "'");
+            sql = _hex.Replace(_n.Replace(_ts.Replace(sql, "'$1'"), "'"), "X'$1'");
             var m = _top.Match(sql);
             if (m.Success)
             {

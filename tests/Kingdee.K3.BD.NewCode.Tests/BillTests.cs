@@ -79,6 +79,9 @@ namespace Kingdee.K3.BD.NewCode.Tests
                 Assert.True(inbound.Save().IsSuccess);
                 Assert.Equal("无编号|11 1,12 2", KSql.ExecuteScalar<string>(db.Context,
                     "SELECT h.FREMARK || '|' || GROUP_CONCAT(e.FMATERIALID || ' ' || CAST(e.FQTY AS INT)) FROM T_DEMO_IN h JOIN T_DEMO_INENTRY e ON e.FID = h.FID GROUP BY h.FID"));
+                db.Run("UPDATE T_META_OBJECTTYPE SET FKERNELXML = REPLACE(FKERNELXML, 'BillNo=\"FBillNo\" ', ''), FMODIFYDATE = '2026-01-02' WHERE FID = 'DEMO_IN'");
+                Assert.True(MetadataStoreAccessor.Automation(db.Context, new DemoIn { Remark = "无编号字段" }).Save().IsSuccess);
+                Assert.Equal("无编号字段", KSql.ExecuteScalar<string>(db.Context, "SELECT FREMARK FROM T_DEMO_IN ORDER BY FID DESC"));
             }
         }
 

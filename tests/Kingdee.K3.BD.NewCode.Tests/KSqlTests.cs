@@ -62,7 +62,7 @@ namespace Kingdee.K3.BD.NewCode.Tests
                 using (Track<KSql.Track>.Listeners.Subscribe(tracks.Add))
                 {
                     KSql.Execute(db.Context, "INSERT INTO T_C VALUES (@id)", new List<SqlParam> { new SqlParam("@id", KDDbType.Int32, 7) });
-                    Assert.ThrowsAny<Exception>(() => KSql.Execute(db.Context, "SELECT * FROM T_MISSING"));
+                    Assert.NotEqual(typeof(Exception), Assert.ThrowsAny<Exception>(() => KSql.Execute(db.Context, "SELECT * FROM T_MISSING")).GetType());
                 }
                 KSql.Execute(db.Context, "DELETE FROM T_C");
 

@@ -15,7 +15,7 @@ namespace Kingdee.K3.BD.NewCode.Tests
         [Fact]
         public void ReaderReadsFieldsEntriesBaseDataAndDefines()
         {
-            using (var db = TestDb.Demo())
+            using (var db = TestDb.Demo("INSERT INTO T_DEMO_BILL (FID, FBILLNO) VALUES (1002, 'DB002');"))
             {
                 var form = MetaDataServiceHelper.GetFormMetaData(db.Context, "DEMO_BILL");
                 var bill = BusinessDataServiceHelper.LoadSingle(db.Context, 1001, form.BusinessInfo.GetDynamicObjectType());
@@ -35,6 +35,8 @@ namespace Kingdee.K3.BD.NewCode.Tests
                 Assert.Equal(2, reader.GetEntityCount("FEntity"));
                 Assert.Equal(20, reader.GetInheritValue("FTotal"));
                 Assert.True(reader.IsAnyValue("FEntity", "FNote", second, "二"));
+                var empty = BusinessDataServiceHelper.LoadSingle(db.Context, 1002, form.BusinessInfo.GetDynamicObjectType());
+                Assert.Null(new MetadataReaderAccessor(db.Context, "DEMO_BILL", empty).GetInheritValue("FEntity", "FQty", second));
             }
         }
 
@@ -92,20 +94,27 @@ namespace Kingdee.K3.BD.NewCode.Tests
         }
 
         [Fact]
-        public void DeleteScriptRemovesEntryLanguageAndLinkRowsByTheEntryKey()
+        public void DeleteAndInsertScriptsCoverEntryLanguageLinkAndSubEntryRows()
         {
-            using (var db = new TestDb(@"CREATE TABLE T_DX (FID INT, FNAME NVARCHAR(50)); CREATE TABLE T_DX_L (FPKID VARCHAR(36), FID INT, FLOCALEID INT, FNAME NVARCHAR(50));
+            using (var db = new TestDb(@"CREATE TABLE T_DX (FID INT, FNAME NVARCHAR(50), FIMG BLOB); CREATE TABLE T_DX_L (FPKID VARCHAR(36), FID INT, FLOCALEID INT, FNAME NVARCHAR(50));
 CREATE TABLE T_DXENTRY (FENTRYID INT, FID INT); CREATE TABLE T_DXENTRY_L (FPKID VARCHAR(36), FENTRYID INT, FLOCALEID INT, FNOTE NVARCHAR(50));
-CREATE TABLE T_DXENTRY_LK (FLINKID INT, FENTRYID INT);
-INSERT INTO T_META_OBJECTTYPE (FID, FKERNELXML) VALUES ('DX', '<Form Id=""DX"" Pk=""FID""><Entity Key=""FBillHead"" Type=""Head"" Table=""T_DX""><Field Key=""FName"" Type=""MultiLangText""/></Entity>
-  <Entity Key=""FEntity"" Type=""Entry"" Table=""T_DXENTRY"" Pk=""FENTRYID""><Field Key=""FNote"" Type=""MultiLangText""/></Entity><Link Parent=""FEntity"" Table=""T_DXENTRY_LK""/></Form>');
-INSERT INTO T_DX VALUES (1, 'a'), (2, 'b'); INSERT INTO T_DX_L VALUES ('1', 1, 2052, 'a'), ('2', 2, 2052, 'b');
-INSERT INTO T_DXENTRY VALUES (2, 1), (1, 2); INSERT INTO T_DXENTRY_L VALUES ('1', 2, 2052, 'x'), ('2', 1, 2052, 'y');
-INSERT INTO T_DXENTRY_LK VALUES (1, 2), (2, 1);"))
+CREATE TABLE T_DXENTRY_LK (FLINKID INT, FENTRYID INT); CREATE TABLE T_DXSUB (FDETAILID INT, FENTRYID INT); CREATE TABLE T_DXSUB_L (FPKID VARCHAR(36), FDETAILID INT, FLOCALEID INT, FTEXT NVARCHAR(50));
+INSERT INTO T_META_OBJECTTYPE (FID, FKERNELXML) VALUES ('DX', '<Form Id=""DX"" Pk=""FID""><Entity Key=""FBillHead"" Type=""Head"" Table=""T_DX"" Pk=""FID""><Field Key=""FName"" Type=""MultiLangText""/></Entity>
+  <Entity Key=""FEntity"" Type=""Entry"" Table=""T_DXENTRY"" Pk=""FENTRYID""><Field Key=""FNote"" Type=""MultiLangText""/></Entity><Link Parent=""FEntity"" Table=""T_DXENTRY_LK""/>
+  <Entity Key=""FSub"" Type=""SubEntry"" Parent=""FEntity"" Table=""T_DXSUB"" Pk=""FDETAILID""><Field Key=""FText"" Type=""MultiLangText""/></Entity></Form>');
+INSERT INTO T_DX VALUES (1, 'a', X'00FF'), (2, 'b', NULL); INSERT INTO T_DX_L VALUES ('1', 1, 2052, 'a'), ('2', 2, 2052, 'b');
+INSERT INTO T_DXENTRY VALUES (2, 1), (3, 1), (1, 2); INSERT INTO T_DXENTRY_L VALUES ('1', 2, 2052, 'x'), ('2', 1, 2052, 'y');
+INSERT INTO T_DXENTRY_LK VALUES (1, 2), (2, 1); INSERT INTO T_DXSUB VALUES (5, 2), (6, 3), (7, 1); INSERT INTO T_DXSUB_L VALUES ('5', 5, 2052, 'p'), ('6', 6, 2052, 'q'), ('7', 7, 2052, 'r');"))
             {
+                Func<string> rows = () => KSql.ExecuteScalar<string>(db.Context, "SELECT " + string.Join(" || '|' || ", new[] { "FID || hex(FIMG) FROM T_DX", "FID FROM T_DX_L",
+                    "FENTRYID FROM T_DXENTRY", "FENTRYID FROM T_DXENTRY_L", "FENTRYID FROM T_DXENTRY_LK", "FDETAILID FROM T_DXSUB", "FDETAILID FROM T_DXSUB_L" }
+                    .Select(p => "(SELECT GROUP_CONCAT(v) FROM (SELECT " + p.Replace(" FROM", " AS v FROM") + " ORDER BY v))")));
+                var all = rows();
+                var insert = KSQLScriptAccessor.GenFormInsertScript(db.Context, "DX", new object[] { 1 });
                 KSql.Execute(db.Context, KSQLScriptAccessor.GenFormDeleteScript(db.Context, "DX", new object[] { 1 }));
-                Assert.Equal("2|2|1|1|1", KSql.ExecuteScalar<string>(db.Context, "SELECT (SELECT GROUP_CONCAT(FID) FROM T_DX) || '|' || (SELECT GROUP_CONCAT(FID) FROM T_DX_L) || '|' || "
-                    + "(SELECT GROUP_CONCAT(FENTRYID) FROM T_DXENTRY) || '|' || (SELECT GROUP_CONCAT(FENTRYID) FROM T_DXENTRY_L) || '|' || (SELECT GROUP_CONCAT(FENTRYID) FROM T_DXENTRY_LK)"));
+                Assert.Equal("2|2|1|1|1|7|7", rows());
+                KSql.Execute(db.Context, insert);
+                Assert.Equal(all, rows());
             }
         }
 

@@ -35,7 +35,8 @@ namespace Kingdee.K3.BD.NewCode.Tests
             using (var db = TestDb.Demo(Method("P1", "hello", "PYTHON", "INVOKE", "app.returns({'name': req.name, 'lot': http.query['lot'], 'user': context.UserName})", "2026-01-01")
                 + Method("P2", "oops", "PYTHON", "INVOKE", "app.throw('库存不足')", "2026-01-01")
                 + Method("P3", "hello", "PYTHON", "AFTER_INVOKE", "app.returns(rep.data.name + '!')", "2026-01-01")
-                + Method("K1", "items", "KSQL", "INVOKE", "CREATE TABLE #t (FNAME NVARCHAR(50), FQTY DECIMAL(23,10)); INSERT INTO #t SELECT name, qty FROM #req.items WHERE qty >= @req.min; SELECT FNAME, FQTY, '#t;@req.min' AS FQ FROM #t ORDER BY FNAME", "2026-01-01")))
+                + Method("K1", "items", "KSQL", "INVOKE", "CREATE TABLE #t (FNAME NVARCHAR(50), FQTY DECIMAL(23,10)); INSERT INTO #t SELECT name, qty FROM #req.items WHERE qty >= @req.min; SELECT FNAME, FQTY, '#t;@req.min' AS FQ FROM #t ORDER BY FNAME", "2026-01-01")
+                + Method("P4", "echo", "PYTHON", "INVOKE", "app.returns(req)", "2026-01-01") + Method("K2", "echo", "KSQL", "AFTER_INVOKE", "SELECT @rep.data.name AS FNAME", "2026-01-01")))
             {
                 var session = new KDServiceContext();
                 KDServiceHost.Invoke(session, "NewCode", "login", "{\"accountId\":\"DC1\",\"username\":\"demo\",\"password\":\"123456\",\"loginType\":2}");
@@ -49,10 +50,15 @@ namespace Kingdee.K3.BD.NewCode.Tests
                     db.Run(Method("P1", "hello", "PYTHON", "INVOKE", "app.returns('v2')", "2026-01-02"));
                     Assert.Equal("v2", KDServiceHost.Invoke(session, "NewCode", "hello", "{}").Data);
 
-                    var rows = (DynamicObjectCollection)KDServiceHost.Invoke(session, "NewCode", "items", "{\"min\":2,\"items\":[{\"name\":\"b\",\"qty\":3},{\"name\":\"a\",\"qty\":2.5},{\"name\":\"c\",\"qty\":1}]}").Data;
+                    var rows = (DynamicObjectCollection)KDServiceHost.Invoke(session, "NewCode", "items", "{\"min\":2,\"items\":[{\"name\":7,\"qty\":1},{\"name\":\"b\",\"qty\":3},{\"name\":\"a\",\"qty\":2.5},{\"name\":\"c\",\"qty\":1}]}").Data;
                     Assert.Equal(new object[] { "a", 2.5m, "b", 3m }, rows.SelectMany(p => new[] { p["FNAME"], Convert.ToDecimal(p["FQTY"]) }));
                     Assert.Equal("#t;@req.min", rows[0]["FQ"]);
                     Assert.Equal(0L, KSql.ExecuteScalar<long>(db.Context, "SELECT COUNT(1) FROM sqlite_master WHERE name LIKE 'TMP%'"));
+                    Assert.Equal("x", ((DynamicObjectCollection)KDServiceHost.Invoke(session, "NewCode", "echo", "{\"name\":\"x\"}").Data)[0]["FNAME"]);
+
+                    db.Run(string.Concat(Enumerable.Range(0, 10).Select(i => "ALTER TABLE T_RXJD_NCGD_WEBAPISET DROP COLUMN FC" + i + ";"))
+                        + "UPDATE T_RXJD_NCGD_WEBAPISET SET FCONTENT = '" + Convert.ToBase64String(Encoding.UTF8.GetBytes("app.returns('v3')")) + "', FMODIFYDATE = '2026-01-03' WHERE FID = 'P1'");
+                    Assert.Equal("v3", KDServiceHost.Invoke(session, "NewCode", "hello", "{}").Data);
                 }
                 finally
                 {

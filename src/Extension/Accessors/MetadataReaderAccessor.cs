@@ -286,9 +286,9 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                 }
                 if (indexs.Contains(element.Key))
                 {
-                    var entry = olddata[indexs.TryGet(element.Key)];
+                    var entry = olddata.ElementAtOrDefault(indexs.TryGet(element.Key));
                     olddata.Clear();
-                    olddata.Add(entry);
+                    if (entry != null) olddata.Add(entry);
                 }
                 return olddata;
             }

@@ -305,7 +305,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 				foreach (var i in fIns)
                 {
 					sb.AppendLine("            <PlugIn ElementType=\"0\" ElementStyle=\"0\">");
-					sb.AppendLine($"              <ClassName>{i["ClassName"]}</ClassName>");
+					sb.AppendLine($"              <ClassName>{System.Security.SecurityElement.Escape(i["ClassName"])}</ClassName>");
 					sb.AppendLine($"              <OrderId>{i["OrderId"]}</OrderId>");
 					sb.AppendLine("            </PlugIn>");
 				}
@@ -318,7 +318,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 				foreach (var i in lIns)
 				{
 					sb.AppendLine("            <PlugIn ElementType=\"0\" ElementStyle=\"0\">");
-					sb.AppendLine($"              <ClassName>{i["ClassName"]}</ClassName>");
+					sb.AppendLine($"              <ClassName>{System.Security.SecurityElement.Escape(i["ClassName"])}</ClassName>");
 					sb.AppendLine($"              <OrderId>{i["OrderId"]}</OrderId>");
 					sb.AppendLine("            </PlugIn>");
 				}
@@ -333,7 +333,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 					sb.AppendLine($"                  <FormOperation action=\"edit\" oid=\"{i["Id"]}\">");
 					sb.AppendLine($"                    <ServicePlugins>");
 					sb.AppendLine($"                      <PlugIn ElementType=\"0\" ElementStyle=\"0\">");
-					sb.AppendLine($"                        <ClassName>{i["ClassName"]}</ClassName>");
+					sb.AppendLine($"                        <ClassName>{System.Security.SecurityElement.Escape(i["ClassName"])}</ClassName>");
 					sb.AppendLine($"                        <OrderId>{i["OrderId"]}</OrderId>");
 					sb.AppendLine($"                      </PlugIn>");
 					sb.AppendLine($"                    </ServicePlugins>");
@@ -366,7 +366,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 				sb.AppendLine($"      <FPKID>{km["FPKID"]}</FPKID>");
 				sb.AppendLine($"      <FID>{FormId}</FID>");
 				sb.AppendLine($"      <FLOCALEID>{km["FLOCALEID"]}</FLOCALEID>");
-				sb.AppendLine($"      <FNAME>{km["FNAME"]}</FNAME>");
+				sb.AppendLine($"      <FNAME>{System.Security.SecurityElement.Escape(Convert.ToString(km["FNAME"]))}</FNAME>");
 				sb.AppendLine($"      <FKERNELXMLLANG></FKERNELXMLLANG>");
 				sb.AppendLine("    </Comment>");
 				sb.AppendLine("  </SQLData>");

@@ -747,7 +747,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 
                 Kingdee.BOS.Core.Metadata.FormMetadata formMeta = Kingdee.BOS.ServiceHelper.MetaDataServiceHelper.GetFormMetaData(context, o.FormId);
                 Kingdee.BOS.Core.Metadata.FieldElement.Field field = formMeta.BusinessInfo.GetBillNoField();
-                o.PkCode = TryGetAndRemoveField(o, field.Key);
+                if (field != null) { o.PkCode = TryGetAndRemoveField(o, field.Key); }
                 if (o.PkCode != null) o.Properties.Add(o.PkCode);
 
                 // 提前OrgId

@@ -115,10 +115,16 @@ namespace Kingdee.K3.BD.NewCode.Extension.Hotspots
             var action = Dependencies.GetService(retNamespace.Prototype) as HotspotAction;
             if (action != null)
             {
-                action.Invoke(evt);
-                if (action is IDisposable)
+                try
                 {
-                    (action as IDisposable).Dispose();
+                    action.Invoke(evt);
+                }
+                finally
+                {
+                    if (action is IDisposable)
+                    {
+                        (action as IDisposable).Dispose();
+                    }
                 }
             }
         }

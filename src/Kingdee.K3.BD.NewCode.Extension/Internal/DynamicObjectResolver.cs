@@ -59,6 +59,8 @@ namespace Kingdee.K3.BD.NewCode.Extension.Internal
         }
         public override bool TrySetMember(SetMemberBinder binder, object value)
         {
+            if (value is DynamicObjectResolver) value = (value as DynamicObjectResolver)._self;
+            else if (value is DynamicObjectCollectionResolver) value = (value as DynamicObjectCollectionResolver)._self;
             _data[binder.Name] = value;
             return true;
         }

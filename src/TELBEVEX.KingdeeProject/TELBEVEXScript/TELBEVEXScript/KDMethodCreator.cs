@@ -225,7 +225,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Web
         {
             StringBuilder str = new StringBuilder();
             str.Append(data["FCONTENT"]);
-            for (int i = 0; i < SPLIT_COUNT; i++)
+            for (int i = 0; i < SPLIT_COUNT && data.DynamicObjectType.Properties.Contains("FC" + i.ToString()); i++)
             {
                 str.Append(Util.NoneStr(data["FC" + i.ToString()]));
             }

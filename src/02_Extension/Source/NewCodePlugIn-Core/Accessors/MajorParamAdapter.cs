@@ -77,31 +77,33 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
             else if (KCache.Thread().Get<bool>("F1F35FA71FF5")) {
                 return data;
             }
-            if (data.Count > 0) {
-                var val0 = @"SELECT FID, FMODIFYDATE FROM T_FENNORO_NCGD_MAJORPARAMV";
-                var recs = KSql.ExecuteDynamicObject(context, val0);
-                if (recs != null) {
-                    data.RemoveAll(p => !recs.Any(x => KUtil.Get<string>(x, "FID") == p.Id));
+            lock (data) {
+                if (data.Count > 0) {
+                    var val0 = @"SELECT FID, FMODIFYDATE FROM T_FENNORO_NCGD_MAJORPARAMV";
+                    var recs = KSql.ExecuteDynamicObject(context, val0);
+                    if (recs != null) {
+                        data.RemoveAll(p => !recs.Any(x => "U_" + KUtil.Get<string>(x, "FID") == p.Id));
+                    }
                 }
-            }
-            var val = @"SELECT FID, FSECTION, FOBJECT, FKEY, FVALUE, FMODIFYDATE FROM T_FENNORO_NCGD_MAJORPARAMV WHERE FMODIFYDATE > @time ORDER BY FMODIFYDATE";
-            var sqlparams = new List<SqlParam>();
-            sqlparams.Add<DateTime>("@time", _time);
-            var changes = KSql.ExecuteDynamicObject(context, val, sqlparams);
-            if (changes != null && changes.Count > 0) {
-                foreach (var change in changes) {
-                    var id = (string)change["FID"];
-                    data.RemoveAll(p => p.Id == id);
-                    data.Add(new MajorUserParam {
-                        Section = (MajorSection)Enum.Parse(typeof(MajorSection), (string)change["FSECTION"]),
-                        KeyId = (string)change["FKEY"],
-                        Value = FormBase64((string)change["FVALUE"]).NoneStr(),
-                        Id = "U_" + (string)change["FID"],
-                        ObjectId = change["FOBJECT"].NoneStr(),
-                        Timestamp = GetTimeStamp((DateTime)change["FMODIFYDATE"])
-                    });
-                    time = (DateTime)change["FMODIFYDATE"];
-                    cache_user_time.Set(context.DBId, time);
+                var val = @"SELECT FID, FSECTION, FOBJECT, FKEY, FVALUE, FMODIFYDATE FROM T_FENNORO_NCGD_MAJORPARAMV WHERE FMODIFYDATE > @time ORDER BY FMODIFYDATE";
+                var sqlparams = new List<SqlParam>();
+                sqlparams.Add<DateTime>("@time", _time);
+                var changes = KSql.ExecuteDynamicObject(context, val, sqlparams);
+                if (changes != null && changes.Count > 0) {
+                    foreach (var change in changes) {
+                        var id = (string)change["FID"];
+                        data.RemoveAll(p => p.Id == "U_" + id);
+                        data.Add(new MajorUserParam {
+                            Section = (MajorSection)Enum.Parse(typeof(MajorSection), (string)change["FSECTION"]),
+                            KeyId = (string)change["FKEY"],
+                            Value = FormBase64((string)change["FVALUE"]).NoneStr(),
+                            Id = "U_" + (string)change["FID"],
+                            ObjectId = change["FOBJECT"].NoneStr(),
+                            Timestamp = GetTimeStamp((DateTime)change["FMODIFYDATE"])
+                        });
+                        time = (DateTime)change["FMODIFYDATE"];
+                        cache_user_time.Set(context.DBId, time);
+                    }
                 }
             }
             KCache.Thread().Set("F1F35FA71FF5", true);
@@ -111,9 +113,12 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
         private MajorParam GetParam(Context context, MajorSection section, string keyId, object objectId) {
             var ids = GetParamObjectValue(objectId);
             var userParams = GetUserParams(context);
-            var param = userParams.LastOrDefault(x => x.Section == section && string.Equals(x.KeyId, keyId, StringComparison.OrdinalIgnoreCase) && ids.Contains(x.ObjectId, _compaire)).Cast<MajorParam>();
-            if (param == null) {
-                param = userParams.LastOrDefault(x => x.Section == section && string.Equals(x.KeyId, keyId, StringComparison.OrdinalIgnoreCase) && x.ObjectId == "");
+            MajorParam param;
+            lock (userParams) {
+                param = userParams.LastOrDefault(x => x.Section == section && string.Equals(x.KeyId, keyId, StringComparison.OrdinalIgnoreCase) && ids.Contains(x.ObjectId, _compaire)).Cast<MajorParam>();
+                if (param == null) {
+                    param = userParams.LastOrDefault(x => x.Section == section && string.Equals(x.KeyId, keyId, StringComparison.OrdinalIgnoreCase) && x.ObjectId == "");
+                }
             }
             if (param == null) {
                 param = GetSystemParams(context).LastOrDefault(x => x.Section == section && string.Equals(x.KeyId, keyId, StringComparison.OrdinalIgnoreCase));

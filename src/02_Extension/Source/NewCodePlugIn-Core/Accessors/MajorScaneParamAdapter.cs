@@ -69,33 +69,35 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
                 data = new List<DynamicObject>();
                 cache.Set(Context.DBId, data);
             }
-            var res = data.FirstOrDefault(p => p.Get<int>("Id") == id || string.Equals(p.Get<string>("FBillNo"), no, StringComparison.OrdinalIgnoreCase));
-            if (res != null) {
-                string key = "CF48375207B0-" + res.Get<int>("Id").ToString();
-                if (KCache.Thread().Get<bool>(key)) {
-                    return res;
-                }
-                var base_2 = GetConfigrationBase(res.Get<int>("Id"));
-                var modifyDate = res.Get<DateTime>("FModifyDate");
-                if (base_2.Item3 == modifyDate) {
-                    KCache.Thread().Set(key, true);
-                }
-                else {
-                    data.Remove(res);
-                    res = null;
-                }
-            }
-            if (res == null) {
-                var form = MetaDataServiceHelper.GetFormMetaData(Context, "UN_SCAN");
-                var base_2 = GetConfigrationBase(objectId);
-                res = BusinessDataServiceHelper.LoadSingle(Context, base_2.Item1, form.BusinessInfo.GetDynamicObjectType());
+            lock (data) {
+                var res = data.FirstOrDefault(p => p.Get<int>("Id") == id || string.Equals(p.Get<string>("FBillNo"), no, StringComparison.OrdinalIgnoreCase));
                 if (res != null) {
-                    data.Add(res);
                     string key = "CF48375207B0-" + res.Get<int>("Id").ToString();
-                    KCache.Thread().Set(key, true);
+                    if (KCache.Thread().Get<bool>(key)) {
+                        return res;
+                    }
+                    var base_2 = GetConfigrationBase(res.Get<int>("Id"));
+                    var modifyDate = res.Get<DateTime>("FModifyDate");
+                    if (base_2.Item3 == modifyDate) {
+                        KCache.Thread().Set(key, true);
+                    }
+                    else {
+                        data.Remove(res);
+                        res = null;
+                    }
                 }
+                if (res == null) {
+                    var form = MetaDataServiceHelper.GetFormMetaData(Context, "UN_SCAN");
+                    var base_2 = GetConfigrationBase(objectId);
+                    res = BusinessDataServiceHelper.LoadSingle(Context, base_2.Item1, form.BusinessInfo.GetDynamicObjectType());
+                    if (res != null) {
+                        data.Add(res);
+                        string key = "CF48375207B0-" + res.Get<int>("Id").ToString();
+                        KCache.Thread().Set(key, true);
+                    }
+                }
+                return res;
             }
-            return res;
         }
     }
 }

@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 namespace Kingdee.K3.BD.NewCode.Core.Internal
 {
     /// <summary>
-    /// JSON 序列化：DynamicObject 按其属性写出，集合写成列表。
+    /// JSON 序列化：DynamicObject 按其属性写出，集合写成列表，JsonResolver 写出其 JSON。
     /// </summary>
     public static class JsonConvert
     {
@@ -33,12 +33,13 @@ namespace Kingdee.K3.BD.NewCode.Core.Internal
 
             public override bool CanConvert(Type objectType)
             {
-                return typeof(DynamicObject).IsAssignableFrom(objectType);
+                return typeof(DynamicObject).IsAssignableFrom(objectType) || objectType == typeof(JsonResolver);
             }
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
             {
-                serializer.Serialize(writer, (value as DynamicObject).kv());
+                if (value is JsonResolver) writer.WriteRawValue(value.ToString());
+                else serializer.Serialize(writer, (value as DynamicObject).kv());
             }
 
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)

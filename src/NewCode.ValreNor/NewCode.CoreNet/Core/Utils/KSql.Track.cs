@@ -171,7 +171,7 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
                 catch (Exception ex1)
                 {
                     if (track != null) track.Tracket(ex1);
-                    throw new Exception(ex1.Message);
+                    throw;
                 }
                 finally
                 {
@@ -199,7 +199,7 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
                 catch (Exception ex1)
                 {
                     if (track != null) track.Tracket(ex1);
-                    throw new Exception(ex1.Message);
+                    throw;
                 }
                 finally
                 {

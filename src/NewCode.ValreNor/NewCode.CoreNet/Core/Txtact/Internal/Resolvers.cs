@@ -48,7 +48,7 @@ namespace Kingdee.K3.BD.NewCode.Core.Txtact.Internal
     }
 
     /// <summary>
-    /// 把数据容器的行变成 DataTable（列取各行字段的并集）。
+    /// 把数据容器的行变成 DataTable（列取各行字段的并集，各行值的类型不一时为文本）。
     /// </summary>
     public class DataContainerResolver : ITxtactResolver
     {
@@ -69,11 +69,11 @@ namespace Kingdee.K3.BD.NewCode.Core.Txtact.Internal
                 {
                     var column = table.Columns[property.Name];
                     if (column == null) column = table.Columns.Add(property.Name, typeof(object));
-                    var widen = column.DataType == typeof(long) && property.Value.Type == JTokenType.Float;
-                    if ((column.DataType == typeof(object) || widen) && property.Value is JValue && ((JValue)property.Value).Value != null)
-                    {
-                        column.DataType = ColumnType(property.Value.Type);
-                    }
+                    if (property.Value is JValue && ((JValue)property.Value).Value == null) continue;
+                    var type = property.Value is JValue ? ColumnType(property.Value.Type) : typeof(string);
+                    var widen = column.DataType == typeof(long) && type == typeof(decimal);
+                    if (column.DataType == typeof(object) || widen) column.DataType = type;
+                    else if (column.DataType != type && !(column.DataType == typeof(decimal) && type == typeof(long))) column.DataType = typeof(string);
                 }
             }
             foreach (DataColumn column in table.Columns)

@@ -34,8 +34,8 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
             { typeof(double?), kd.KDDbType.Double },
             { typeof(decimal), kd.KDDbType.Decimal },
             { typeof(decimal?), kd.KDDbType.Decimal },
-            { typeof(char), kd.KDDbType.Byte },
-            { typeof(char?), kd.KDDbType.Byte },
+            { typeof(char), kd.KDDbType.String },
+            { typeof(char?), kd.KDDbType.String },
             { typeof(string), kd.KDDbType.String },
             { typeof(bool), kd.KDDbType.Boolean },
             { typeof(bool?), kd.KDDbType.Boolean },
@@ -61,7 +61,7 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
         public static void Add<T>(this List<kd.SqlParam> parms, string name, object value)
         {
             kd.KDDbType type = kd.KDDbType.String;
-            _TYPE_MAP.TryGetValue(typeof(T), out type);
+            if (!_TYPE_MAP.TryGetValue(typeof(T), out type)) type = kd.KDDbType.String;
             object val = null != value ? (object)Internal.TypeConvert.Converter<T>(value) : DBNull.Value;
             parms.Add(new kd.SqlParam(name, type, val));
         }
@@ -82,7 +82,7 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
         public static void Add(this List<kd.SqlParam> parms, string name, object value, Type type)
         {
             kd.KDDbType DbType = kd.KDDbType.String;
-            _TYPE_MAP.TryGetValue(type, out DbType);
+            if (!_TYPE_MAP.TryGetValue(type, out DbType)) DbType = kd.KDDbType.String;
             object val = (null != value ? value : DBNull.Value);
             parms.Add(new kd.SqlParam(name, DbType, val));
         }
@@ -301,12 +301,13 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
                     System.Text.StringBuilder b = new System.Text.StringBuilder();
                     foreach (kd.Orm.DataEntity.DynamicObject s in opr.SuccessDataEnity)
                     {
+                        var n = b.Length;
                         var t = s.DynamicObjectType;
                         if (t.Properties.Contains("Id")) { b.Append(string.Format("Id={0} ", s["Id"])); }
                         if (t.Properties.Contains("BillNo")) { b.Append(string.Format("BillNo={0} ", s["BillNo"])); }
                         if (t.Properties.Contains("Number")) { b.Append(string.Format("Number={0} ", s["Number"])); }
                         if (t.Properties.Contains("Name")) { b.Append(string.Format("Name={0} ", s["Name"])); } 
-                        b.Remove(b.Length-1, 1);
+                        if (b.Length > n) b.Remove(b.Length-1, 1);
                         b.Append("; ");
                     }
                     return string.Format("{0} Result: {1}", operate, b.ToString());
