@@ -17,7 +17,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
                     return new MajorGenerParamAdapter(context);
 
                 case MajorSection.SC:
-                    return new MajorScaneParamAdapter(context);
+                    return new MajorScanParamAdapter(context);
 
                 default:
                     throw new NotSupportedException();

@@ -11,9 +11,9 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
     internal abstract class MajorParamAdapter {
         static readonly DateTime _time = new DateTime(2020, 12, 31);
 
-        static readonly StringCompaire _compaire = new StringCompaire();
+        static readonly IgnoreCaseComparer _comparer = new IgnoreCaseComparer();
 
-        private class StringCompaire : IEqualityComparer<string> {
+        private class IgnoreCaseComparer : IEqualityComparer<string> {
             public bool Equals(string x, string y) {
                 return string.Equals(x, y, StringComparison.OrdinalIgnoreCase);
             }
@@ -56,7 +56,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
                         data.Add(new MajorParam {
                             Section = (MajorSection)Enum.Parse(typeof(MajorSection), (string)rec["FSECTION"]),
                             KeyId = (string)rec["FKEY"],
-                            Value = FormBase64((string)rec["FVALUE"]).NoneStr(),
+                            Value = FromBase64((string)rec["FVALUE"]).NoneStr(),
                             Id = "S_" + (string)rec["FID"],
                             Timestamp = 0
                         });
@@ -79,8 +79,8 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
             }
             lock (data) {
                 if (data.Count > 0) {
-                    var val0 = @"SELECT FID, FMODIFYDATE FROM T_FENNORO_NCGD_MAJORPARAMV";
-                    var recs = KSql.ExecuteDynamicObject(context, val0);
+                    var idsSql = @"SELECT FID, FMODIFYDATE FROM T_FENNORO_NCGD_MAJORPARAMV";
+                    var recs = KSql.ExecuteDynamicObject(context, idsSql);
                     if (recs != null) {
                         data.RemoveAll(p => !recs.Any(x => "U_" + KUtil.Get<string>(x, "FID") == p.Id));
                     }
@@ -96,7 +96,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
                         data.Add(new MajorUserParam {
                             Section = (MajorSection)Enum.Parse(typeof(MajorSection), (string)change["FSECTION"]),
                             KeyId = (string)change["FKEY"],
-                            Value = FormBase64((string)change["FVALUE"]).NoneStr(),
+                            Value = FromBase64((string)change["FVALUE"]).NoneStr(),
                             Id = "U_" + (string)change["FID"],
                             ObjectId = change["FOBJECT"].NoneStr(),
                             Timestamp = GetTimeStamp((DateTime)change["FMODIFYDATE"])
@@ -115,7 +115,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
             var userParams = GetUserParams(context);
             MajorParam param;
             lock (userParams) {
-                param = userParams.LastOrDefault(x => x.Section == section && string.Equals(x.KeyId, keyId, StringComparison.OrdinalIgnoreCase) && ids.Contains(x.ObjectId, _compaire)).Cast<MajorParam>();
+                param = userParams.LastOrDefault(x => x.Section == section && string.Equals(x.KeyId, keyId, StringComparison.OrdinalIgnoreCase) && ids.Contains(x.ObjectId, _comparer));
                 if (param == null) {
                     param = userParams.LastOrDefault(x => x.Section == section && string.Equals(x.KeyId, keyId, StringComparison.OrdinalIgnoreCase) && x.ObjectId == "");
                 }
@@ -161,7 +161,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
         }
 
         private T GetValueByConst<T>(MajorParam param, object objectId) {
-            return ((object)param.Value).Convert<T>();
+            return param.Value.Convert<T>();
         }
 
         private T GetValueByJson<T>(MajorParam param, object objectId) {
@@ -189,7 +189,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
             return Convert.ToInt64((time - _time).TotalSeconds);
         }
 
-        protected string FormBase64(string text) {
+        protected string FromBase64(string text) {
             if (string.IsNullOrWhiteSpace(text)) return "";
             var data = Convert.FromBase64String(text);
             return System.Text.Encoding.UTF8.GetString(data);

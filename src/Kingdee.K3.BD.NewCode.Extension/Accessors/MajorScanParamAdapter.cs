@@ -11,17 +11,17 @@ using Kingdee.K3.BD.NewCode.Core.Utils;
 using Kingdee.K3.BD.NewCode.Extension.Internal;
 
 namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
-    internal class MajorScaneParamAdapter : MajorParamAdapter {
+    internal class MajorScanParamAdapter : MajorParamAdapter {
         static readonly DateTime _time = new DateTime(2020, 12, 31);
 
         static CacheContainer cache = CacheContainer.GetContainer("$$Major_Adapter_Scane");
         public override MajorSection Section => MajorSection.SC;
 
-        public MajorScaneParamAdapter(Context context) : base(context) { }
+        public MajorScanParamAdapter(Context context) : base(context) { }
 
         protected override string[] GetParamObjectValue(object objectId) {
             if (!objectId.IsNullOrEmptyOrWhiteSpace()) {
-                var conf = GetConfigrationFromCache(objectId);
+                var conf = GetConfigurationFromCache(objectId);
                 if (conf != null) {
                     return new string[] { conf.Get<int>("Id").ToString(), conf.Get<string>("FBillNo") };
                 }
@@ -31,7 +31,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
 
         protected override void FromParamScoped(TxtactScript script, MajorParam param, object objectId) {
             if (!objectId.IsNullOrEmptyOrWhiteSpace()) {
-                var conf = GetConfigrationFromCache(objectId);
+                var conf = GetConfigurationFromCache(objectId);
                 if (conf != null) {
                     script.Scope.SetVariable("sc", new DynamicObjectResolver(conf));
                 }
@@ -39,7 +39,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
             base.FromParamScoped(script, param, objectId);
         }
 
-        private Tuple<int, string, DateTime> GetConfigrationBase(object objectId) {
+        private Tuple<int, string, DateTime> GetConfigurationBase(object objectId) {
             var sql = "SELECT TOP 1 FID, FBILLNO, FMODIFYDATE FROM T_SCANCONFIGURATION WHERE (FID = @id OR FBILLNO = @no)";
             var tmpl = new List<SqlParam>();
             tmpl.Add<int>("@id", objectId.Convert<int>());
@@ -59,7 +59,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
                 );
         }
 
-        private DynamicObject GetConfigrationFromCache(object objectId) {
+        private DynamicObject GetConfigurationFromCache(object objectId) {
             string no = string.Empty;
             int id = 0;
             no = objectId.NoneStr();
@@ -76,9 +76,9 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
                     if (KCache.Thread().Get<bool>(key)) {
                         return res;
                     }
-                    var base_2 = GetConfigrationBase(res.Get<int>("Id"));
+                    var baseInfo = GetConfigurationBase(res.Get<int>("Id"));
                     var modifyDate = res.Get<DateTime>("FModifyDate");
-                    if (base_2.Item3 == modifyDate) {
+                    if (baseInfo.Item3 == modifyDate) {
                         KCache.Thread().Set(key, true);
                     }
                     else {
@@ -88,8 +88,8 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors {
                 }
                 if (res == null) {
                     var form = MetaDataServiceHelper.GetFormMetaData(Context, "UN_SCAN");
-                    var base_2 = GetConfigrationBase(objectId);
-                    res = BusinessDataServiceHelper.LoadSingle(Context, base_2.Item1, form.BusinessInfo.GetDynamicObjectType());
+                    var baseInfo = GetConfigurationBase(objectId);
+                    res = BusinessDataServiceHelper.LoadSingle(Context, baseInfo.Item1, form.BusinessInfo.GetDynamicObjectType());
                     if (res != null) {
                         data.Add(res);
                         string key = "CF48375207B0-" + res.Get<int>("Id").ToString();
