@@ -44,7 +44,7 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
                 set { Set(index, value); }
             }
 
-            private DateTime? dt1 = null;
+            private DateTime? beginTime = null;
 
             public Track()
             {
@@ -83,13 +83,13 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
                 {
                     if (value != null)
                     {
-                        string str1 = string.Join(";", value.Select((SqlParam p) => p.Name + "=" + ((p.Value == null) ? "Null" : p.Value)));
+                        string text = string.Join(";", value.Select((SqlParam p) => p.Name + "=" + ((p.Value == null) ? "Null" : p.Value)));
 
                         if (!string.IsNullOrWhiteSpace(this[Track.PARAMS]))
                         {
-                            this[Track.PARAMS] = this[Track.PARAMS] + Environment.NewLine + str1;
+                            this[Track.PARAMS] = this[Track.PARAMS] + Environment.NewLine + text;
                         }
-                        else { this[Track.PARAMS] = str1; }
+                        else { this[Track.PARAMS] = text; }
 
                     }
                 }
@@ -102,7 +102,7 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
             {
                 set
                 {
-                    this.dt1 = value;
+                    this.beginTime = value;
                     Set(Track.BEGIN_TIME, value.ToString("yyyy-MM-dd HH:mm:ss.fff"));
                 }
             }
@@ -115,9 +115,9 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
                 set
                 {
                     Set(Track.END_TIME, value.ToString("yyyy-MM-dd HH:mm:ss.fff"));
-                    if (this.dt1.HasValue)
+                    if (this.beginTime.HasValue)
                     {
-                        TimeSpan dt = value.Subtract(this.dt1.Value);
+                        TimeSpan dt = value.Subtract(this.beginTime.Value);
                         Set(Track.USE_TIME, Convert.ToInt32(Math.Ceiling(dt.TotalMilliseconds)).ToString());
                     }
                 }
@@ -168,9 +168,9 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
                 {
                     return action(track);
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    if (track != null) track.Tracket(ex1);
+                    if (track != null) track.Tracket(ex);
                     throw;
                 }
                 finally
@@ -196,9 +196,9 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
                 {
                     action(track);
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    if (track != null) track.Tracket(ex1);
+                    if (track != null) track.Tracket(ex);
                     throw;
                 }
                 finally

@@ -45,7 +45,7 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
             { typeof(DateTimeOffset?), kd.KDDbType.DateTimeOffset },
         };
 
-        #region DynamicOjbect
+        #region DynamicObject
 
         public static T Get<T>(this kd.Orm.DataEntity.DynamicObject data, string propertyName)
         {

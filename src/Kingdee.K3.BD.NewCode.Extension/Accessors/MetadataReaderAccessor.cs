@@ -177,7 +177,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                 {
                     this.InheritElement(elements, e, r as RelatedFlexGroupField); continue;
                 }
-                elements.Add(new UnknowElement() { Parent = r, Key = e });
+                elements.Add(new UnknownElement() { Parent = r, Key = e });
             }
             return elements;
         }
@@ -194,7 +194,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
             {
                 elements.Add(element); return;
             }
-            elements.Add(new UnknowElement() { Key = key });
+            elements.Add(new UnknownElement() { Key = key });
         }
 
         private void InheritElement(List<object> elements, string key, BaseDataField field)
@@ -223,7 +223,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                 elements.Add(new ReflectPropertyElement() { Parent = field, Key = (fe as BasePropertyField).SourceField.Key }); return;
             }
             #endregion
-            elements.Add(new UnknowElement() { Parent = field, Key = key });
+            elements.Add(new UnknownElement() { Parent = field, Key = key });
         }
 
         private void InheritElement(List<object> elements, string key, RelatedFlexGroupField field)
@@ -233,7 +233,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
             {
                 elements.Add(element); return;
             }
-            elements.Add(new UnknowElement() { Parent = field, Key = key });
+            elements.Add(new UnknownElement() { Parent = field, Key = key });
         }
 
         /// <summary>
@@ -260,7 +260,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
         }
         private void FormatInheritValue(Array data)
         {
-            if (data != null && data != null)
+            if (data != null)
             {
                 for (var i = 0; i < data.Length; i++)
                 {
@@ -309,9 +309,9 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
             {
                 return this.InheritValue(element as ReflectPropertyElement, data);
             }
-            if (element is UnknowElement)
+            if (element is UnknownElement)
             {
-                return this.InheritValue(element as UnknowElement, data);
+                return this.InheritValue(element as UnknownElement, data);
             }
             return null;
         }
@@ -429,7 +429,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
             return null;
         }
 
-        private Object InheritValue(UnknowElement element, Object data)
+        private Object InheritValue(UnknownElement element, Object data)
         {
             return this.DefineValue(element.Parent, element.Key, data);
         }
@@ -674,7 +674,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
         {
             public String Key { get; set; }
         }
-        private class UnknowElement
+        private class UnknownElement
         {
             public Object Parent { get; set; }
 

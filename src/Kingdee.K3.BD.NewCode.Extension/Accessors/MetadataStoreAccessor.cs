@@ -483,7 +483,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 
             Field fieldInfo = View.BillBusinessInfo.GetField(field);
 
-            if (string.IsNullOrWhiteSpace(code) && CA(action, OpActions.MustInput)) // 如果必填
+            if (string.IsNullOrWhiteSpace(code) && HasAction(action, OpActions.MustInput)) // 如果必填
             {
                 var ex = new Exception(string.Format(ResManager.LoadKDString("行 {0}, [{1}]是必填项！",
                 "0924f3c006f74328",
@@ -508,7 +508,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                 throw ex;
             }
 
-            if (CA(action, OpActions.InvokeAction)) // 如果要求触发赋值行为
+            if (HasAction(action, OpActions.InvokeAction)) // 如果要求触发赋值行为
             {
                 View.InvokeFieldUpdateService(field, row);
             }
@@ -530,7 +530,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 
             Field fieldInfo = View.BillBusinessInfo.GetField(field);
 
-            if (id == 0 && CA(action, OpActions.MustInput)) // 如果必填
+            if (id == 0 && HasAction(action, OpActions.MustInput)) // 如果必填
             {
                 var ex = new Exception(string.Format(ResManager.LoadKDString("行 {0}, [{1}]是必填项！",
                 "0924f3c006f74328",
@@ -555,7 +555,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                 throw ex;
             }
 
-            if (CA(action, OpActions.InvokeAction)) // 如果要求触发赋值行为
+            if (HasAction(action, OpActions.InvokeAction)) // 如果要求触发赋值行为
             {
                 View.InvokeFieldUpdateService(field, row);
             }
@@ -577,7 +577,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 
             Field fieldInfo = View.BillBusinessInfo.GetField(field);
 
-            if (string.IsNullOrWhiteSpace(id) && CA(action, OpActions.MustInput)) // 如果必填
+            if (string.IsNullOrWhiteSpace(id) && HasAction(action, OpActions.MustInput)) // 如果必填
             {
                 var ex = new Exception(string.Format(ResManager.LoadKDString("行 {0}, [{1}]是必填项！",
                 "0924f3c006f74328",
@@ -602,7 +602,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                 throw ex;
             }
 
-            if (CA(action, OpActions.InvokeAction)) // 如果要求触发赋值行为
+            if (HasAction(action, OpActions.InvokeAction)) // 如果要求触发赋值行为
             {
                 View.InvokeFieldUpdateService(field, row);
             }
@@ -623,7 +623,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 
             Field fieldInfo = View.BillBusinessInfo.GetField(field);
 
-            if (value == 0 && CA(action, OpActions.MustInput)) // 如果必填
+            if (value == 0 && HasAction(action, OpActions.MustInput)) // 如果必填
             {
                 var ex = new Exception(string.Format(ResManager.LoadKDString("行 {0}, [{1}]是必填项！",
                 "0924f3c006f74328",
@@ -636,7 +636,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 
             Model.SetItemValueByID(field, value, row);
 
-            if (CA(action, OpActions.InvokeAction)) // 如果要求触发赋值行为
+            if (HasAction(action, OpActions.InvokeAction)) // 如果要求触发赋值行为
             {
                 View.InvokeFieldUpdateService(field, row);
             }
@@ -657,7 +657,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 
             Field fieldInfo = View.BillBusinessInfo.GetField(field);
 
-            if (string.IsNullOrWhiteSpace(value) && CA(action, OpActions.MustInput)) // 如果必填
+            if (string.IsNullOrWhiteSpace(value) && HasAction(action, OpActions.MustInput)) // 如果必填
             {
                 var ex = new Exception(string.Format(ResManager.LoadKDString("行 {0}, [{1}]是必填项！",
                 "0924f3c006f74328",
@@ -670,7 +670,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 
             Model.SetItemValueByID(field, value, row);
 
-            if (CA(action, OpActions.InvokeAction)) // 如果要求触发赋值行为
+            if (HasAction(action, OpActions.InvokeAction)) // 如果要求触发赋值行为
             {
                 View.InvokeFieldUpdateService(field, row);
             }
@@ -691,7 +691,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 
             Field fieldInfo = View.BillBusinessInfo.GetField(field);
 
-            if (value == null && CA(action, OpActions.MustInput)) // 如果必填
+            if (value == null && HasAction(action, OpActions.MustInput)) // 如果必填
             {
                 var ex = new Exception(string.Format(ResManager.LoadKDString("行 {0}, [{1}]是必填项！",
                 "0924f3c006f74328",
@@ -704,7 +704,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
 
             Model.SetItemValueByID(field, value, row);
 
-            if (CA(action, OpActions.InvokeAction)) // 如果要求触发赋值行为
+            if (HasAction(action, OpActions.InvokeAction)) // 如果要求触发赋值行为
             {
                 View.InvokeFieldUpdateService(field, row);
             }
@@ -879,7 +879,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
         /// <summary>
         /// 是否存在行为 ck
         /// </summary>
-        private bool CA(OpActions action, OpActions ck)
+        private bool HasAction(OpActions action, OpActions ck)
         {
             return (action & ck) == ck;
         }

@@ -609,18 +609,18 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
             log.d(() => string.Format("Call RemoveRowByIndexs: [MetadataStoreAccessor]{0}, [MetadataEntitySchema]{1}, {2}={3}"
                 , "accessor", "entite", "indexs", string.Join(",", indexs)));
 
-            var num = 0;
-            var num1 = 0;
+            var row = 0;
+            var removed = 0;
             var count = accessor.Model.GetEntryRowCount(entite.Key);
-            while (num < count)
+            while (row < count)
             {
-                if (!indexs.Contains(num + num1))
+                if (!indexs.Contains(row + removed))
                 {
-                    accessor.Model.DeleteEntryRow(entite.Key, num);
-                    num1++;
+                    accessor.Model.DeleteEntryRow(entite.Key, row);
+                    removed++;
                     count--;
                 }
-                else { num++; }
+                else { row++; }
             }
         }
 

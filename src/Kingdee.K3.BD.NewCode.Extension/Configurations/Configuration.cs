@@ -22,7 +22,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Configurations
             Configuration.Web.load(CONFIGURATION_FILENAME);
         }
 
-        public static void Initializtion()
+        public static void Initialization()
         {
         }
     }

@@ -111,8 +111,8 @@ namespace Kingdee.K3.BD.NewCode.Extension.Hotspots
         }
         private static void Invoke(string addin, HotspotEvent evt)
         {
-            var retNamespace = new Component(addin);
-            var action = Dependencies.GetService(retNamespace.Prototype) as HotspotAction;
+            var component = new Component(addin);
+            var action = Dependencies.GetService(component.Prototype) as HotspotAction;
             if (action != null)
             {
                 try

@@ -20,7 +20,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Web
         {
             log.d(() => { return "KDAddIn.OnStart " + service.Name; });
 
-            Configuration.Initializtion();
+            Configuration.Initialization();
             var name = service.Name;
             var extService = Configuration.Web.services.get(name);
 

@@ -214,7 +214,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Web
         /// base64编码的文本进行解码操作
         /// </summary>
         /// <param name="content">需要解码的文本字符串</param>
-        private static string FormBase64(string content)
+        private static string FromBase64(string content)
         {
             if (string.IsNullOrWhiteSpace(content)) return "";
             byte[] vals = Convert.FromBase64String(content);
@@ -230,7 +230,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Web
                 str.Append(Util.NoneStr(data["FC" + i.ToString()]));
             }
 
-            data["FCONTENT"] = FormBase64(str.ToString());
+            data["FCONTENT"] = FromBase64(str.ToString());
         }
     }
 }
